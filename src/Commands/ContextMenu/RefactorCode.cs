@@ -1,0 +1,70 @@
+using System;
+using System.ComponentModel.Design;
+using System.Threading.Tasks;
+using Microsoft.VisualStudio.Shell;
+using WellaVik.Enums;
+using WellaVik.Managers;
+
+namespace WellaVik.Commands.ContextMenu
+{
+    /// <summary>
+    /// Context-menu command that sends the current selection to the chat with a "refactor" prompt.
+    /// </summary>
+    internal sealed class RefactorCode
+    {
+        /// <summary>
+        /// Must match the command table entry for this item together with CommandSet.
+        /// </summary>
+        public const int CommandId = 4132;
+        public static readonly Guid CommandSet = new Guid("6c862193-03e3-4574-bd0f-c4d40895e2b0");
+
+        public static RefactorCode Instance
+        {
+            get;
+            private set;
+        }
+
+        private RefactorCode(AsyncPackage package, OleMenuCommandService commandService)
+        {
+            this.package = package ?? throw new ArgumentNullException(nameof(package));
+            commandService = commandService ?? throw new ArgumentNullException(nameof(commandService));
+
+            var menuCommandID = new CommandID(CommandSet, CommandId);
+            var menuItem = new MenuCommand(this.Execute, menuCommandID);
+            commandService.AddCommand(menuItem);
+        }
+
+        private readonly AsyncPackage package;
+
+        private IAsyncServiceProvider ServiceProvider
+        {
+            get
+            {
+                return this.package;
+            }
+        }
+
+        public static async Task InitializeAsync(AsyncPackage package)
+        {
+            await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(package.DisposalToken);
+            OleMenuCommandService commandService = await package.GetServiceAsync((typeof(IMenuCommandService))) as OleMenuCommandService;
+            // A null command service makes the constructor throw, so Instance stays unset when the
+            // service is unavailable.
+            Instance = new RefactorCode(package, commandService);			
+        }
+
+        /// <summary>
+        /// async void because MenuCommand takes an EventHandler; failures in the action are not
+        /// observed by any caller.
+        /// </summary>
+        private async void Execute(object sender, EventArgs e)
+        {
+            await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
+
+            await ChatActionManager.Instance.RunQuickActionAsync(
+                QuickCommandActionType.RefactorMyCode,
+                "Refactor this code:"
+            );
+        }
+    }
+}
