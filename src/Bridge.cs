@@ -78,7 +78,7 @@ namespace WellaVik
 
         private async Task SetStateAsync(ViewState state)
         {
-            var json = JsonUtils.Serialize(state, new(), noType: true);
+            var json = JsonUtils.Serialize(state, new(), ignoreNulls: true);
             await this.SetStateAsync(json);
         }
 
@@ -119,7 +119,7 @@ namespace WellaVik
                 Content = content,
                 Error = error,
                 Complete = complete
-            }, noType: true);
+            }, ignoreNulls: true);
 
             await this.WebView.ExecuteScriptAsync($"viewState.stream({json});");
         }

@@ -75,7 +75,7 @@ namespace WellaVik
         public async Task<string> sendChatMessage(string message)
         {
             var result = await _controller.Chat.SendMessageAsync(message);
-            return JsonUtils.Serialize(result, noType: true);
+            return JsonUtils.Serialize(result, ignoreNulls: true);
         }
 
         public async Task stopConversation()

@@ -15,6 +15,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using HttpMethod = System.Net.Http.HttpMethod;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -348,7 +349,7 @@ namespace WellaVik.Clients
 
                         ReportQuickCommandExecution(quickCommand.Name, step.Slug, stepIndex, maxSteps, twd, false, false);
 
-                        if (step.Type == QuickCommandStepType.FETCH)
+                        if (step.Type == QuickCommandsStepType.Fetch)
                         {
                             results[step.Slug] = await RunQuickCommandFetchStepAsync(input.Slug, input.Code, context, step, results);
                         }

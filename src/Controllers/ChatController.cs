@@ -209,8 +209,8 @@ namespace WellaVik.Controllers
             }
 
             _bridge.SendTelemetryEventAsync(
-                eventName: "send_chat_message",
-                data: new Dictionary<string, object>
+                "send_chat_message",
+                new Dictionary<string, object>
                 {
                     { "isCommand", text.StartsWith("/") },
                     { "length", text.Length },
@@ -297,8 +297,8 @@ namespace WellaVik.Controllers
                     await SetChatLoadingAsync(state.ActiveChatId, false);
 
                     await _bridge.SendTelemetryErrorAsync(
-                        eventName: "failed_send_chat",
-                        data: new Dictionary<string, object>
+                        "failed_send_chat",
+                        new Dictionary<string, object>
                         {
                             { "message", ex.Message.ToString() }
                         }

@@ -1,5 +1,7 @@
 using Microsoft.VisualStudio.Shell;
+using WellaVik.Clients;
 using WellaVik.Enums;
+using WellaVik.Managers;
 using WellaVik.Models;
 using WellaVik.State;
 using WellaVik.Utils;

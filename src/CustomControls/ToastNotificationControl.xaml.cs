@@ -42,16 +42,16 @@ namespace WellaVik.CustomControls
             switch (level)
             {
                 case ToastLevel.Info:
-                    key = PlatformUI.EnvironmentColors.MainWindowActiveDefaultBorderColorKey;
+                    key = EnvironmentColors.MainWindowActiveDefaultBorderColorKey;
                     break;
                 case ToastLevel.Warning:
-                    key = PlatformUI.EnvironmentColors.VizSurfaceGoldMediumColorKey;
+                    key = EnvironmentColors.VizSurfaceGoldMediumColorKey;
                     break;
                 case ToastLevel.Error:
-                    key = PlatformUI.EnvironmentColors.VizSurfaceRedDarkColorKey;
+                    key = EnvironmentColors.VizSurfaceRedDarkColorKey;
                     break;
                 default:
-                    key = PlatformUI.EnvironmentColors.MainWindowActiveDefaultBorderColorKey;
+                    key = EnvironmentColors.MainWindowActiveDefaultBorderColorKey;
                     break;
             }
             // If the theme lookup fails, Color.Empty is used, giving a transparent border.

@@ -126,7 +126,7 @@ namespace WellaVik.Editor
             try
             {
                 // Get the current theme color
-                var themeColor = PlatformUI.VSColorTheme.GetThemedColor(colorKey);
+                var themeColor = VSColorTheme.GetThemedColor(colorKey);
                 return Color.FromArgb(themeColor.A, themeColor.R, themeColor.G, themeColor.B);
             }
             catch
@@ -142,7 +142,7 @@ namespace WellaVik.Editor
         /// </summary>
         public static bool IsDarkTheme()
         {
-            var toolbarColor = PlatformUI.VSColorTheme.GetThemedColor(EnvironmentColors.ToolWindowBackgroundColorKey);
+            var toolbarColor = VSColorTheme.GetThemedColor(EnvironmentColors.ToolWindowBackgroundColorKey);
             return toolbarColor.GetBrightness() < 0.5;
         }
 

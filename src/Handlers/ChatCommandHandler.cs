@@ -1,6 +1,4 @@
 using WellaVik.Analytics;
-using WellaVik.Analytics.Data;
-using WellaVik.Analytics.Data.BaseData;
 using WellaVik.Clients;
 using WellaVik.Commands.Chat;
 using WellaVik.Controllers;

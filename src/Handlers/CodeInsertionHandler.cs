@@ -140,7 +140,7 @@ namespace WellaVik.Handlers
             IVsTextView activeView;
             // mustHaveFocus 1 means nothing is inserted unless an editor window has focus; the
             // method returns silently.
-            textManager.GetActiveView(mustHaveFocus: 1, pBuffer: null, out activeView);
+            textManager.GetActiveView(fMustHaveFocus: 1, pBuffer: null, out activeView);
 
             if (activeView == null) return;
 

@@ -2,7 +2,6 @@ using WellaVik.Analytics;
 using WellaVik.Clients;
 using WellaVik.Controllers;
 using WellaVik.Enums;
-using WellaVik.Exceptions;
 using WellaVik.Models;
 using WellaVik.Utils;
 using System;

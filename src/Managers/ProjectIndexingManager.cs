@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;
 using State = WellaVik.State;
 using WellaVik.Settings;
+using Constants = WellaVik.Settings.Constants;
 using EditorHelper = WellaVik.Editor.CurrentEditor;
 
 namespace WellaVik.Managers

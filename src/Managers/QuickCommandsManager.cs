@@ -10,6 +10,7 @@ using WellaVik.Enums;
 using WellaVik.Models;
 using WellaVik.Settings;
 using WellaVik.State;
+using ViewState = WellaVik.State.ViewState;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -371,7 +372,7 @@ namespace WellaVik.Managers
                 // give "fix\nx". Null args add nothing.
                 string prefix = args != null ? $"{args}\n" : string.Empty;
 
-                if (quickCommand.ReturnType == QuickCommandsReturnType.InChat)
+                if (quickCommand.ReturnType == QuickCommandsReturnType.Chat)
                 {
                     await RunCommandOnChatAsync(quickCommand, prefix, customInputs);
                 }
@@ -416,7 +417,7 @@ namespace WellaVik.Managers
         /// Shows a cancellable marquee dialog after one second, runs the command, then closes the
         /// dialog and clears the per-run state so IsCancellationRequested returns false afterwards.
         /// </summary>
-        public async Task StartRunCommandAsync(string slug, string name, string? args)
+        public async Task StartRunCommandAsync(string slug, string name, string? args = null)
         {
             var waitDialog = ServiceProvider.GlobalProvider.GetService(typeof(SVsThreadedWaitDialogFactory)) as IVsThreadedWaitDialogFactory;
             var twd = ThreadedWaitDialogHelper.CreateInstance(waitDialog);

@@ -1,5 +1,4 @@
 using WellaVik.CustomControls;
-using WellaVik.CustomWindows;
 using System;
 using System.Collections.Generic;
 using System.Linq;

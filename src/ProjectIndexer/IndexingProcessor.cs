@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Microsoft.VisualStudio.TaskStatusCenter;
 using WellaVik.Clients;
 using WellaVik.Enums;
-using WellaVik.Extensions;
 using WellaVik.Handlers;
 using WellaVik.Helpers;
 using WellaVik.Managers;

@@ -1,9 +1,5 @@
 using Microsoft.VisualStudio.Shell;
-using LanviFen;
-using WellaVik.Application;
 using WellaVik.Handlers;
-using WellaVik.Log;
-using WellaVik.Util;
 using System.Collections.Concurrent;
 using System.Windows;
 using System.Windows.Controls;

@@ -34,7 +34,7 @@ namespace WellaVik.Utils
             return colorStr;
         }
 
-        public static Color Brighter(Color color, int times = 1)
+        public static Color Brighter(this Color color, int times = 1)
         {
             // Each step scales the channels by 7%. For example, times=2 gives a factor of 1.14,
             // and times=-3 gives 0.79. The result is always fully opaque, because the input alpha
@@ -48,12 +48,12 @@ namespace WellaVik.Utils
             return Color.FromArgb(r, g, b);
         }
 
-        public static Color Darker(Color color, int times = 1)
+        public static Color Darker(this Color color, int times = 1)
         {
             return Brighter(color, -times);
         }
 
-        public static System.Windows.Media.Color ToMediaColor(Color color)
+        public static System.Windows.Media.Color ToMediaColor(this Color color)
         {
             return System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B);
         }

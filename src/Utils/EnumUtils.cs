@@ -11,7 +11,7 @@ namespace WellaVik.Utils
         /// name; the first field that matches wins. Comparison is case-sensitive. Throws instead of
         /// returning null, even though the return type is nullable.
         /// </summary>
-        public static T? ParseFromString<T>(string value) where T : struct, Enum
+        public static T? ParseFromString<T>(this string value) where T : struct, Enum
         {
             foreach (var field in typeof(T).GetFields())
             {
@@ -29,7 +29,7 @@ namespace WellaVik.Utils
             throw new ArgumentException($"No matching enum value found for string '{value}'");
         }
 
-        public static string ParseToString<T>(T value) where T : struct, Enum
+        public static string ParseToString<T>(this T value) where T : struct, Enum
         {
             // A value that is a combination of flags, or undefined, has no matching field.
             // GetField then returns null and this line throws.

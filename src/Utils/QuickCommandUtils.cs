@@ -10,7 +10,7 @@ namespace WellaVik.Utils
         /// </summary>
         public static bool CanRunCommand(QuickCommand quickCommand, string selectedCode, string arguments)
         {
-            if (quickCommand.ReturnType == QuickCommandReturnType.None && string.IsNullOrEmpty(arguments))
+            if (quickCommand.ReturnType == null && string.IsNullOrEmpty(arguments))
                 return false;
 
             if (quickCommand.UseSelectedCode.GetValueOrDefault() && string.IsNullOrEmpty(selectedCode))

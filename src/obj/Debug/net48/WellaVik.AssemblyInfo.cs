@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("WellaVik")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+ca0af18fbe1aa8af83729370f2fe9e6e78810d6f")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+fb06f79690a476c0c56a62c34125cff16af4498f")]
 [assembly: System.Reflection.AssemblyProductAttribute("WellaVik")]
 [assembly: System.Reflection.AssemblyTitleAttribute("WellaVik")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
