@@ -41,10 +41,14 @@ namespace WellaVik
 
             // Solution events are advised on the main thread. The cookie is not kept, so the
             // handler is never unadvised.
+            var solutionEvents = new SolutionEventsHandler(this);
             if (await GetServiceAsync(typeof(SVsSolution)) is IVsSolution solution)
             {
-                solution.AdviseSolutionEvents(new SolutionEventsHandler(this), out uint cookie);
+                solution.AdviseSolutionEvents(solutionEvents, out uint cookie);
             }
+            // The package usually loads after the solution has opened, or with none open, so no
+            // solution event comes: the shared services are created here once as well.
+            await solutionEvents.InitializeExtensionGlobalInstancesAsync();
 
             await this.JoinableTaskFactory.SwitchToMainThreadAsync(cancellationToken);
 

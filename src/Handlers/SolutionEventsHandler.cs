@@ -25,7 +25,7 @@ namespace WellaVik.Handlers
             _package = package;
         }
 
-        private async Task InitializeExtensionGlobalInstancesAsync()
+        internal async Task InitializeExtensionGlobalInstancesAsync()
         {
             // DTE-based handlers subscribe to events in their constructors, which need the UI
             // thread.
