@@ -1,0 +1,216 @@
+using Microsoft.VisualStudio.StandIn;
+using Microsoft.Web.WebView2.Core;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using WellaVik.Clients;
+using WellaVik.Managers;
+using WellaVik.Models;
+using WellaVik.Options;
+using WellaVik.State;
+using Xunit;
+
+namespace WellaVik.Tests
+{
+    /// <summary>
+    /// The program as a person runs it: the services stand-in on a free port, the Visual Studio
+    /// stand-in on a copy of the sample solution with the options page pointed at the services,
+    /// the package loaded with the solution already open, and the chat panel opened as
+    /// MainToolWindowControl.InitializeWebViewAsync does (that WPF control cannot be created here).
+    /// </summary>
+    public sealed class IdeFixture : IDisposable
+    {
+        public static readonly string RepoRoot = FindRepoRoot();
+
+        public VisualStudioHost Host { get; }
+        public WellaVikPackage Package { get; }
+        public string ServerUrl { get; }
+        public string SolutionFolder { get; }
+        public Bridge Bridge { get; private set; }
+        public CoreWebView2 Page { get; private set; }
+        public ThemeManager Theme { get; private set; }
+        public HttpClient Http { get; } = new HttpClient();
+
+        private readonly Process _server;
+        private readonly CoreWebView2Controller _controller;
+
+        public IdeFixture()
+        {
+            var work = Path.Combine(Path.GetTempPath(), "wellavik-tests-" + Guid.NewGuid().ToString("N"));
+            SolutionFolder = Path.Combine(work, "Sample");
+            CopyFolder(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sample"), SolutionFolder);
+
+            _server = StartServer(out var url);
+            ServerUrl = url;
+
+            Host = VisualStudioHost.Start(SolutionFolder, Path.Combine(work, "settings.json"));
+            Host.SetOptions<LanviFenAIGeneral>(PointAtServices);
+            Host.OpenSolution();
+            Package = Host.LoadPackage<WellaVikPackage>();
+
+            _controller = Host.Run(async () =>
+            {
+                var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(work, "WebView2"), new CoreWebView2EnvironmentOptions { AdditionalBrowserArguments = "--enable-gpu" });
+                var controller = await environment.CreateCoreWebView2ControllerAsync(IntPtr.Zero);
+                Page = controller.CoreWebView2;
+                Bridge = new Bridge();
+                Bridge.Init(Page);
+                Page.AddHostObjectToScript("bridge", Bridge.E2E);
+                var index = Path.Combine(Path.GetDirectoryName(typeof(Bridge).Assembly.Location), "Resources", "webview", "index.html");
+                Page.Navigate(new Uri(index).AbsoluteUri);
+                Theme = new ThemeManager(Page, "visualstudio");
+                return controller;
+            });
+            WaitUntil(async () => (string)await EvalAsync("typeof viewState") == "object");
+        }
+
+        /// <summary>What a person types in Tools > Options: every service URL on the stand-in.</summary>
+        public void PointAtServices(LanviFenAIGeneral options)
+        {
+            options.KeycloakUrl = ServerUrl + "/identity";
+            options.AuthMigrationUrl = ServerUrl + "/identity-migrated";
+            options.AccountUrl = ServerUrl + "/account";
+            options.CodebuddyUrl = ServerUrl + "/api";
+            options.AgentUrl = ServerUrl + "/agent";
+            options.WorkspaceUrl = ServerUrl + "/workspace";
+            options.DataIntegrationUrl = ServerUrl + "/data";
+        }
+
+        /// <summary>Runs a script in the page on the main thread and gives its JSON result.</summary>
+        public async Task<JToken> EvalAsync(string script)
+        {
+            var json = await Host.InvokeAsync(async () => await Page.ExecuteScriptAsync(script));
+            return json == null ? null : JToken.Parse(json);
+        }
+
+        /// <summary>The page's view state, as viewState.get() gives it.</summary>
+        public Task<JToken> StateAsync() => EvalAsync("viewState.get()");
+
+        /// <summary>Clicks the first element that the selector finds.</summary>
+        public Task ClickAsync(string selector) => EvalAsync($"document.querySelector({JsonString(selector)}).click()");
+
+        /// <summary>Types into an input as a person would, then fires its input event.</summary>
+        public Task TypeAsync(string selector, string text) => EvalAsync(
+            $"(() => {{ const e = document.querySelector({JsonString(selector)}); e.value = {JsonString(text)}; e.dispatchEvent(new Event('input', {{ bubbles: true }})); }})()");
+
+        /// <summary>Calls a bridge method from the page, as the page's controls do, and gives what it resolved with.</summary>
+        public async Task<JToken> CallBridgeAsync(string method, params object[] args)
+        {
+            var argList = string.Join(",", args.Select(a => Newtonsoft.Json.JsonConvert.SerializeObject(a)));
+            await EvalAsync($"window.__call = undefined; chrome.webview.hostObjects.bridge.{method}({argList}).then(r => window.__call = {{ ok: true, r: r === undefined ? null : r }}, e => window.__call = {{ ok: false, r: String(e && e.message || e) }});");
+            JToken call = null;
+            WaitUntil(async () => (call = await EvalAsync("window.__call")) != null && call.Type != JTokenType.Null);
+            if (!(bool)call["ok"]) throw new InvalidOperationException((string)call["r"]);
+            return call["r"];
+        }
+
+        /// <summary>
+        /// Mono cannot open the verification URL (PLAN.md), so the person's browser is played here:
+        /// LoginClient runs with a URL callback that opens the URL for that e-mail's user, and the
+        /// session is stored as sign-in stores it; attemptToRestoreSession then takes the page to
+        /// the chat view through the product.
+        /// </summary>
+        public async Task SignInAsync(string email = "ana@acme.test")
+        {
+            Session session = null;
+            Exception error = null;
+            await Host.InvokeAsync(async () =>
+            {
+                var client = new LoginClient(ExtensionOptionsService.Instance.GetOptions().AccountUrl);
+                await client.LoginWithEmailAsync(email,
+                    async verificationUrl => (await Http.GetAsync(verificationUrl + "&email=" + Uri.EscapeDataString(email))).EnsureSuccessStatusCode(),
+                    async s => session = s,
+                    async e => error = e);
+            });
+            if (error != null) throw error;
+            Host.Run(() =>
+            {
+                SecretState.Instance.UserEmail = session.AccessTokenData.Email;
+                SecretState.Instance.Session = session;
+            });
+            await CallBridgeAsync("attemptToRestoreSession");
+            WaitUntil(async () => (string)(await StateAsync())["status"] == "authenticated");
+        }
+
+        /// <summary>Polls until the condition holds, or fails after the timeout.</summary>
+        public void WaitUntil(Func<Task<bool>> condition, int timeoutMs = 20000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (true)
+            {
+                if (Task.Run(condition).GetAwaiter().GetResult()) return;
+                if (watch.ElapsedMilliseconds > timeoutMs) throw new TimeoutException("condition not met in " + timeoutMs + " ms");
+                System.Threading.Thread.Sleep(100);
+            }
+        }
+
+        public void WaitUntil(Func<bool> condition, int timeoutMs = 20000) => WaitUntil(() => Task.FromResult(condition()), timeoutMs);
+
+        /// <summary>What the services stand-in has received (events, uploads), from its debug endpoints.</summary>
+        public async Task<JToken> ReceivedAsync(string what) => JToken.Parse(await Http.GetStringAsync(ServerUrl + "/api/_received/" + what));
+
+        public static string JsonString(string s) => Newtonsoft.Json.JsonConvert.SerializeObject(s);
+
+        public void Dispose()
+        {
+            try { Host.Run(() => _controller?.Close()); } catch { }
+            Host.Dispose();
+            try { _server.Kill(); } catch { }
+        }
+
+        private static Process StartServer(out string url)
+        {
+            var info = new ProcessStartInfo("dotnet", $"run --project \"{Path.Combine(RepoRoot, "stubs", "Server")}\" -- --urls http://127.0.0.1:0")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            // The test runner's MSBuild settings would leak into the nested build.
+            foreach (var name in info.EnvironmentVariables.Keys.Cast<string>().Where(k => k.StartsWith("MSBuild", StringComparison.OrdinalIgnoreCase) || k.StartsWith("MSBUILD")).ToList())
+            {
+                info.EnvironmentVariables.Remove(name);
+            }
+            var process = Process.Start(info);
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginErrorReadLine();
+            string line;
+            while ((line = process.StandardOutput.ReadLine()) != null)
+            {
+                var match = Regex.Match(line, @"Listening on (http://127\.0\.0\.1:\d+)");
+                if (match.Success)
+                {
+                    url = match.Groups[1].Value;
+                    new System.Threading.Thread(() => process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+                    return process;
+                }
+            }
+            throw new InvalidOperationException("the services stand-in did not start");
+        }
+
+        private static string FindRepoRoot()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs", "Server"))) dir = dir.Parent;
+            return dir?.FullName ?? throw new DirectoryNotFoundException("repository root");
+        }
+
+        private static void CopyFolder(string from, string to)
+        {
+            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(to, file.Substring(from.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+        }
+    }
+
+    [CollectionDefinition("IDE")]
+    public class IdeCollection : ICollectionFixture<IdeFixture> { }
+}
