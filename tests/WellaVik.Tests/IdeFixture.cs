@@ -137,6 +137,16 @@ namespace WellaVik.Tests
             WaitUntil(async () => (string)(await StateAsync())["status"] == "authenticated");
         }
 
+        /// <summary>Signs in unless the page already shows a signed-in chat with a stored session.</summary>
+        public async Task EnsureSignedInAsync()
+        {
+            var signedIn = Host.Invoke(() => SecretState.Instance.Session?.IsValid() ?? false);
+            if (!signedIn || (string)(await StateAsync())["status"] != "authenticated")
+            {
+                await SignInAsync();
+            }
+        }
+
         /// <summary>Polls until the condition holds, or fails after the timeout.</summary>
         public void WaitUntil(Func<Task<bool>> condition, int timeoutMs = 20000)
         {
