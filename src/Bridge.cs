@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.VisualStudio.Shell;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
 using WellaVik.Controllers;
@@ -131,16 +132,17 @@ namespace WellaVik
         }
 
         /// <summary>
-        /// The work runs on a pool thread and the script call is not awaited, so the returned task
-        /// completes before the event reaches the page. Exceptions thrown while building the call
-        /// are written to the console and never reach the caller.
+        /// The script call runs on the main thread, as the WebView requires, and the returned task
+        /// completes once the page has taken the event. Exceptions are written to the console and
+        /// never reach the caller.
         /// </summary>
         private Task SendTelemetryAsync(string type, string eventName, Dictionary<string, object>? context)
         {
-            return Task.Run(() =>
+            return ThreadHelper.JoinableTaskFactory.RunAsync(async () =>
             {
                 try
                 {
+                    await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
                     // Type and event name are wrapped in single quotes without escaping; the
                     // context, when given, is passed as a JSON object literal as the third
                     // argument.
@@ -151,14 +153,14 @@ namespace WellaVik
                         var contextJson = JsonConvert.SerializeObject(context);
                         args.Add(contextJson);
                     }
-                    _ = WebView.ExecuteScriptAsync($"sendTelemetryEvent({string.Join(", ", args)})");
+                    await WebView.ExecuteScriptAsync($"sendTelemetryEvent({string.Join(", ", args)})");
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
                     Console.WriteLine(ex.StackTrace.ToString());
                 }
-            });
+            }).Task;
         }
 
         public Task SendTelemetryEventAsync(string eventName, Dictionary<string, object>? context)

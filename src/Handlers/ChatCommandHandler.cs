@@ -53,10 +53,10 @@ namespace WellaVik.Handlers
         private string GetFormattedCommand(string process, List<ChatCommandParameter> parameters, int optional)
         {
             // The last `optional` parameters get a trailing "?"; with params a, b, c and optional
-            // 1 this yields "a b c?". Aggregate throws on an empty parameter list.
+            // 1 this yields "/x a b c?", and with no parameters just "/x".
             string paramsString = parameters.Select((p, i) => i < parameters.Count - optional ? p.Name : p.Name + "?")
-                                                .Aggregate((current, next) => current + " " + next);
-            return $"/{process} {paramsString}";
+                                                .Aggregate("", (current, next) => current + " " + next);
+            return $"/{process}{paramsString}";
         }
 
         /**
