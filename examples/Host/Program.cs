@@ -3,7 +3,11 @@ using System.IO;
 using System.Reflection;
 using Microsoft.VisualStudio.StandIn;
 using Microsoft.Web.WebView2.Core;
+using WellaVik.Clients;
 using WellaVik.Managers;
+using WellaVik.Models;
+using WellaVik.Options;
+using WellaVik.State;
 
 namespace WellaVik.Host
 {
@@ -16,7 +20,7 @@ namespace WellaVik.Host
     /// </summary>
     internal static class Program
     {
-        private const string Usage = "commands: open <file> | select <from> <to> | type <text> (\\n for a new line) | save | "
+        private const string Usage = "commands: signin <e-mail> | open <file> | select <from> <to> | type <text> (\\n for a new line) | save | "
             + "menu <ExplainCode|DocumentCode|RefactorCode|SmellCode|AddTestsToCode|QuickCommands|MainToolWindow> | "
             + "theme dark|light | screenshot <file.png> | cancel | quit";
 
@@ -98,6 +102,20 @@ namespace WellaVik.Host
                     return true;
                 case "quit":
                     return false;
+                case "signin":
+                    // Mono cannot open the verification URL (BrowserUtils), so the person's browser
+                    // is played here: the URL is opened for that user, the session stored as
+                    // sign-in stores it, and the page restores it through the product.
+                    Session session = null;
+                    Exception error = null;
+                    host.Run(async () => await new LoginClient(ExtensionOptionsService.Instance.GetOptions().AccountUrl).LoginWithEmailAsync(rest,
+                        async url => (await new System.Net.Http.HttpClient().GetAsync(url + "&email=" + Uri.EscapeDataString(rest))).EnsureSuccessStatusCode(),
+                        async s => session = s, async e => error = e));
+                    if (error != null) throw error;
+                    host.Run(() => { SecretState.Instance.UserEmail = session.AccessTokenData.Email; SecretState.Instance.Session = session; });
+                    host.Run(() => page.ExecuteScriptAsync("chrome.webview.hostObjects.bridge.attemptToRestoreSession()"));
+                    Console.WriteLine($"signed in as {session.AccessTokenData.Email}");
+                    break;
                 case "open":
                     host.OpenDocument(rest);
                     Console.WriteLine($"active document: {host.ActiveDocumentPath}");

@@ -170,12 +170,13 @@ namespace WellaVik.Tests
         {
             try { Host.Run(() => _controller?.Close()); } catch { }
             Host.Dispose();
-            try { _server.Kill(); } catch { }
+            try { Process.Start("kill", "-TERM -- -" + _server.Id).WaitForExit(); } catch { }
         }
 
         private static Process StartServer(out string url)
         {
-            var info = new ProcessStartInfo("dotnet", $"run --project \"{Path.Combine(RepoRoot, "stubs", "Server")}\" -- --urls http://127.0.0.1:0")
+            // In its own process group (setsid), so that the server under dotnet run stops with it.
+            var info = new ProcessStartInfo("setsid", $"dotnet run --project \"{Path.Combine(RepoRoot, "stubs", "Server")}\" -- --urls http://127.0.0.1:0")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
