@@ -38,15 +38,15 @@ namespace WellaVik.ProjectIndexer
         private Regex TextRuleToRegex(string text)
         {
             string pattern = text.Trim()
-                                 .Replace("**", ".*")
+                                 .Replace(".", "\\.")
+                                 .Replace("**", "\0")
                                  .Replace("*", "[^/]*")
                                  .Replace("?", "\\?")
-                                 .Replace(".", "\\.")
-                                 .Replace("\\.*", ".*");
+                                 .Replace("\0", ".*");
 
-            // The regex is wrapped in slashes and is not anchored, so it can match anywhere inside
-            // a path.
-            string regexPattern = $"/{pattern}/";
+            // The rule stands between path separators (or the ends of the path) and is not
+            // anchored otherwise, so it can match anywhere inside a path; "**" spans folders.
+            string regexPattern = $"(^|/){pattern}(/|$)";
 
             return new Regex(regexPattern, RegexOptions.Compiled);
         }

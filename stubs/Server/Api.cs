@@ -28,9 +28,10 @@ namespace LanviFenStandIn
                 await Stream(c, store, answer, Sources(store, context));
             });
 
+            // Pages count from 1, as the page asks for them.
             app.MapGet("/api/v1/conversations", (HttpContext c, int? size, int? page) =>
             {
-                int n = size ?? 20, p = Math.Max(page ?? 0, 0);
+                int n = size ?? 20, p = Math.Max((page ?? 1) - 1, 0);
                 lock (store)
                     return store.Json(new JsonArray(store.Arr("conversations").OfType<JsonObject>().Where(o => Store.Eq(o["owner"], Email(c)))
                         .OrderByDescending(o => Store.S(o, "updatedAt")).Skip(p * n).Take(n).Select(o => o.DeepClone()).ToArray()), "owner", "history");
@@ -39,6 +40,18 @@ namespace LanviFenStandIn
                 store.Arr("conversations").OfType<JsonObject>().FirstOrDefault(o => Store.Eq(o["id"], id) && Store.Eq(o["owner"], Email(c)));
             app.MapGet("/api/v1/conversations/{id}", (string id, HttpContext c) => store.Json(Conversation(c, id), "owner"));
             app.MapGet("/api/v1/conversations/{id}/download", (string id, HttpContext c) => store.Json(Conversation(c, id), "owner"));
+            // Rename: the body's title replaces the conversation's.
+            app.MapMethods("/api/v1/conversations/{id}", new[] { "PATCH" }, async (string id, HttpContext c) =>
+            {
+                var title = Store.S(await Body(c), "title");
+                lock (store)
+                {
+                    if (Conversation(c, id) is not JsonObject o || string.IsNullOrWhiteSpace(title)) return store.Json(null);
+                    o["title"] = title;
+                    o["updatedAt"] = Store.Now();
+                    return store.Json(o, "owner", "history");
+                }
+            });
             app.MapDelete("/api/v1/conversations/{id}", (string id, HttpContext c) =>
             {
                 lock (store) return Conversation(c, id) is JsonObject o && store.Arr("conversations").Remove(o) ? Results.NoContent() : store.Json(null);
@@ -87,7 +100,10 @@ namespace LanviFenStandIn
                     return store.Json(new JsonArray(list.Select(o => o.DeepClone()).ToArray()));
                 }
             });
-            app.MapGet("/api/v1/quick-commands/{slug}", (string slug) => store.Json(store.Find("quickCommands", "slug", slug)));
+            // An unknown slug answers with an empty body, which the client reads as no command
+            // (ChatCommandHandler then shows its own message for an unknown chat command).
+            app.MapGet("/api/v1/quick-commands/{slug}", (string slug) =>
+                store.Find("quickCommands", "slug", slug) is JsonObject qc ? store.Json(qc) : Results.Content("", "application/json"));
             JsonObject? Step(string slug, string step) =>
                 (store.Find("quickCommands", "slug", slug)?["steps"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(s => Store.Eq(s["slug"], step));
 
@@ -180,6 +196,9 @@ namespace LanviFenStandIn
             {
                 var f = store.Find("uploadForms", "id", id);
                 if (f == null || !c.Request.HasFormContentType) return Results.StatusCode(403);
+                // settings.failUploads: that many uploads fail first (503), as a storage outage does.
+                lock (store)
+                    if (store.Setting("failUploads", 0) is int fail && fail > 0) { store.Data["settings"]!["failUploads"] = fail - 1; return Results.StatusCode(503); }
                 var form = await c.Request.ReadFormAsync();
                 var file = form.Files["file"];
                 if (file == null || form["key"] != Store.S(f, "key") || DateTime.Parse(Store.S(f, "expires")!).ToUniversalTime() < DateTime.UtcNow) return Results.StatusCode(403);
