@@ -201,8 +201,8 @@ namespace WellaVik.Controllers
             bool inQuickCommandFlow = await QuickCommandFlowController.Instance.IsInFlowAsync();
 
             // While a guided quick-command flow is active, the text is taken as its answer and is
-            // not sent to the assistant.
-            if (inQuickCommandFlow)
+            // not sent to the assistant; /skip goes on to the command that skips the input.
+            if (inQuickCommandFlow && text.Trim() != "/skip")
             {
                 await QuickCommandFlowController.Instance.RegisterAnswerAsync(text);
                 return null;

@@ -150,6 +150,7 @@ namespace WellaVik.Controllers
             flow.Current += 1;
 
             await SetFlowAsync(flow);
+            await ContinueFlowAsync(flow);
         }
 
         public async Task RegisterAnswerAsync(string answer)
@@ -163,7 +164,14 @@ namespace WellaVik.Controllers
             flow.Current += 1;
 
             await SetFlowAsync(flow);
+            await ContinueFlowAsync(flow);
+        }
 
+        /// <summary>
+        /// Asks for the next input, or runs the command once every input is answered or skipped.
+        /// </summary>
+        private async Task ContinueFlowAsync(QuickCommandFlow flow)
+        {
             // After the last answer, the command is looked up again by slug, so a command no
             // longer visible to the IDE throws instead of running.
             if (flow.Current >= flow.CustomInputs!.Count)

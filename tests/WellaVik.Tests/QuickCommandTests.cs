@@ -149,8 +149,10 @@ namespace WellaVik.Tests
             _ide.WaitUntil(async () => (string)(await ActiveWorkspaceAsync())["chat"].Last()["customInput"]?["slug"] == "reason");
             Assert.Equal(1, (int)(await ActiveWorkspaceAsync())["quickCommandFlow"]["current"]);
 
-            await SendAsync("it sums");
-            await WaitForAnswerAsync(conversation, "You asked: Rename the symbol to Total. Reason: it sums");
+            // The reason is optional: /skip leaves it out, and the command runs with the answers.
+            await SendAsync("/skip");
+            await WaitForAnswerAsync(conversation, "You asked: Rename the symbol to Total. Reason:");
+            Assert.DoesNotContain("/skip", (string)(await ActiveWorkspaceAsync())["chat"].Last()["content"]);
         }
 
         [Theory]
