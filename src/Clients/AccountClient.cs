@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -120,10 +121,9 @@ namespace WellaVik.Clients
                     return thirdPartyAuth;
                 }
 
-                object error = JsonUtils.Deserialize<object>(stringContent);
-                // Reads "code" by reflection on the deserialized object.
-                var errorCode = error.GetType().GetProperty("code").GetValue(error, null);
-                if (errorCode != null && (string)errorCode == "ACC_ACCOUNT_NOT_FOUND_ERROR")
+                // The error body is a JSON object whose "code" names the failure.
+                var errorCode = (string)(JsonUtils.Deserialize<object>(stringContent) as JObject)?["code"];
+                if (errorCode == "ACC_ACCOUNT_NOT_FOUND_ERROR")
                 {
                     throw new AuthenticationError.InvalidSSOError();
                 }

@@ -97,7 +97,7 @@ namespace WellaVik.Clients
 
         public async Task<ConversationResponse> UpdateChatHistoryTitleAsync(string conversationId, string title)
         {
-            return await GetAsync<ConversationResponse>($"v1/conversations/{conversationId}/download");
+            return await PatchAsync<ConversationResponse, object>($"v1/conversations/{conversationId}", new { title });
         }
 
         public async Task<object> FetchKnowledgeSourceDocumentAsync(string slug, string id)

@@ -48,6 +48,12 @@ namespace WellaVik.Clients
             return await SendAsync<TRes>(request);
         }
 
+        public async Task<TRes> PatchAsync<TRes, TBody>(string path, TBody body, Dictionary<string, string> headers = null, bool authenticate = true)
+        {
+            var request = await CreateRequestAsync(new HttpMethod("PATCH"), path, body, true, headers, authenticate);
+            return await SendAsync<TRes>(request);
+        }
+
         public async Task<T> DeleteAsync<T>(string path, Dictionary<string, string> headers = null, bool authenticate = true)
         {
             var request = await CreateRequestAsync<object>(HttpMethod.Delete, path, null, false, headers, authenticate);

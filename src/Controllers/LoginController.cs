@@ -173,15 +173,14 @@ public class LoginController
 
 
     /// <summary>
-    /// Uses the stored session, but reads the e-mail from the session returned by SessionManager; a
-    /// null result there throws before OnSuccessAsync runs.
+    /// Uses the session SessionManager returns, refreshed when due, so a refresh just stored is
+    /// kept; a missing or invalid session throws before OnSuccessAsync runs.
     /// </summary>
     public async Task AttemptToRestoreSessionAsync()
     {
-        var session = SecretState.Instance.Session;
         var sessionData = await SessionManager.Instance.GetCurrentSesionAsync();
         var accessToken = sessionData.AccessTokenData;
 
-        await OnSuccessAsync(session, accessToken.Email);
+        await OnSuccessAsync(sessionData, accessToken.Email);
     }
 }

@@ -8,8 +8,8 @@ namespace WellaVik.Utils
     {
         /// <summary>
         /// Matching order per field is attribute Value, then attribute Description, then field
-        /// name; the first field that matches wins. Comparison is case-sensitive. Throws instead of
-        /// returning null, even though the return type is nullable.
+        /// name; the first field that matches wins. Comparison is case-sensitive. No match gives
+        /// null, so callers fall back with ??.
         /// </summary>
         public static T? ParseFromString<T>(this string value) where T : struct, Enum
         {
@@ -26,7 +26,7 @@ namespace WellaVik.Utils
                     return (T) field.GetValue(null);
             }
 
-            throw new ArgumentException($"No matching enum value found for string '{value}'");
+            return null;
         }
 
         public static string ParseToString<T>(this T value) where T : struct, Enum

@@ -27,9 +27,13 @@ namespace WellaVik.Commands.Chat
                 }
             } catch (Exception) {}
             
-            // Local state is cleared even when no session existed.
+            // Local state is cleared even when no session existed. The project state is named
+            // after the signed-in user, so it is cleared only while a session is there.
             await GlobalState.Instance.ClearAsync();
-            await ProjectState.Instance.ClearAsync();
+            if (SecretState.Instance.Session?.AccessTokenData != null && ProjectState.Instance != null)
+            {
+                await ProjectState.Instance.ClearAsync();
+            }
             SecretState.Instance.Session = null;
             
             await bridge.SetStateAsync(LoginController.InitialState);
