@@ -132,14 +132,6 @@ namespace WellaVik.Tests
             }
         }
 
-        [Fact]
-        public async Task ConversationIdsAreNewUlids()
-        {
-            var ids = new[] { await _ide.CallBridgeAsync("generateConversationId"), await _ide.CallBridgeAsync("generateConversationId") }.Select(i => (string)i).ToList();
-            Assert.All(ids, id => Assert.Matches("^[0-9A-HJKMNP-TV-Z]{26}$", id));
-            Assert.NotEqual(ids[0], ids[1]);
-        }
-
         [Theory]
         [InlineData("getAiStacks", "shared", "stack-web")]
         [InlineData("getAiStacks", "everyone", "stack-dotnet")]

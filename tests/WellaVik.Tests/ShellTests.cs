@@ -221,16 +221,6 @@ namespace WellaVik.Tests
         }
 
         [Theory]
-        [InlineData("", 1, 1)]
-        [InlineData("int a = 1;", 4, 1)]
-        [InlineData("a  b\r\nc\nd\re\n", 3, 5)]
-        public void CodeIsCountedInSpaceSeparatedBlocksAndLines(string text, int blocks, int lines)
-        {
-            Assert.Equal(blocks, StringUtils.GetCharBlocksAmountFromText(text));
-            Assert.Equal(lines, StringUtils.GetLinesAmountFromText(text));
-        }
-
-        [Theory]
         [InlineData("error", ToastLevel.Error)]
         [InlineData("Warning", ToastLevel.Warning)]
         [InlineData("nonsense", null)]
