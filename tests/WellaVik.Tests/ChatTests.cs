@@ -23,9 +23,6 @@ namespace WellaVik.Tests
 
         public ChatTests(IdeFixture ide) { _ide = ide; }
 
-        private BridgeController Controller => (BridgeController)typeof(Bridge)
-            .GetProperty("Controller", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_ide.Bridge);
-
         /// <summary>Signs in and opens a new, empty chat tab through the page's button.</summary>
         private async Task<string> NewChatAsync()
         {
@@ -285,7 +282,7 @@ namespace WellaVik.Tests
         public async Task AUserMessageIsRefusedWhileTheChatIsBusyAndNotRepeated()
         {
             var chatId = await NewChatAsync();
-            var controller = Controller;
+            var controller = _ide.Controller;
             await _ide.EvalAsync($"viewState.set({{ chats: viewState.get().chats.map(c => c.conversationId === '{chatId}' ? Object.assign(c, {{ chat: [{{ id: 'u1', type: 'md', agent: 'user', content: 'Explain this ' }}] }}) : c) }})");
 
             // Content that starts with the last entry counts as already there: the chat only turns busy.
@@ -308,7 +305,7 @@ namespace WellaVik.Tests
         {
             var other = await NewChatAsync();
             var active = await NewChatAsync();
-            var controller = Controller;
+            var controller = _ide.Controller;
             var entry = ChatEntry.CreateMarkdownEntry("from the editor", AgentType.User);
 
             await _ide.Host.InvokeAsync(() => controller.SetActiveChatWorkspaceAsync(new ChatWorkspace { Loading = false, Chat = new List<ChatEntry> { entry } }, other));

@@ -25,15 +25,6 @@ namespace WellaVik.Tests
 
         public HistoryContextTests(IdeFixture ide) { _ide = ide; }
 
-        /// <summary>The controller behind the page's bridge (Bridge keeps it private).</summary>
-        private BridgeController Controller => (BridgeController)typeof(Bridge)
-            .GetProperty("Controller", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_ide.Bridge);
-
-        private async Task<JToken> DataAsync(string name) => JToken.Parse(await _ide.Http.GetStringAsync(_ide.ServerUrl + "/_data/" + name));
-
-        private async Task PutDataAsync(string name, JToken value) =>
-            (await _ide.Http.PutAsync(_ide.ServerUrl + "/_data/" + name, new StringContent(value.ToString(), Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-
         private async Task<JArray> CallListAsync(string method, params object[] args) => JArray.Parse((string)await _ide.CallBridgeAsync(method, args));
 
         private async Task<bool> PageHasAsync(string selector) => (bool)await _ide.EvalAsync($"!!document.querySelector({IdeFixture.JsonString(selector)})");
@@ -61,10 +52,10 @@ namespace WellaVik.Tests
         public async Task SidePanelListsOpensRenamesDownloadsAndDeletesHistory()
         {
             string a = ULID.New(), b = ULID.New();
-            var conversations = (JArray)await DataAsync("conversations");
+            var conversations = (JArray)await _ide.DataAsync("conversations");
             conversations.Add(Conversation(a, "Seeded A"));
             conversations.Add(Conversation(b, "Seeded B"));
-            await PutDataAsync("conversations", conversations);
+            await _ide.PutDataAsync("conversations", conversations);
             await OpenSidePanelAsync();
             string item(string id) => $".history-item[data-id=\"{id}\"]";
             _ide.WaitUntil(async () => await PageHasAsync(item(a)) && await PageHasAsync(item(b)));
@@ -78,14 +69,14 @@ namespace WellaVik.Tests
             await _ide.TypeAsync(item(b) + " .history-title", "Renamed B");
             await _ide.ClickAsync(item(b) + " .history-save");
             _ide.WaitUntil(async () => (string)await TextAsync(item(b) + " .history-open") == "Renamed B");
-            Assert.Equal("Renamed B", (string)((JArray)await DataAsync("conversations")).Single(c => (string)c["id"] == b)["title"]);
+            Assert.Equal("Renamed B", (string)((JArray)await _ide.DataAsync("conversations")).Single(c => (string)c["id"] == b)["title"]);
 
             await _ide.ClickAsync(item(b) + " .history-download");
             _ide.WaitUntil(async () => ((string)await TextAsync("#notice")).Contains($"conversation-{b}.json"));
 
             await _ide.ClickAsync(item(a) + " .history-delete");
             _ide.WaitUntil(async () => !await PageHasAsync(item(a)));
-            Assert.DoesNotContain((JArray)await DataAsync("conversations"), c => (string)c["id"] == a);
+            Assert.DoesNotContain((JArray)await _ide.DataAsync("conversations"), c => (string)c["id"] == a);
         }
 
         [Fact]
@@ -109,7 +100,7 @@ namespace WellaVik.Tests
                     && await _ide.Host.InvokeAsync(() => ProjectState.Instance.GetStackIdAsync()) == "stack-dotnet");
                 // The page's array reaches setWorkspace as JSON, which ObjectUtils.ToList does not take
                 // (first commit); the program's own List<string> does.
-                await _ide.Host.InvokeAsync(() => Controller.Chat.SetWorkspaceAsync("knowledgeSources", new List<string> { "style-guide" }));
+                await _ide.Host.InvokeAsync(() => _ide.Controller.Chat.SetWorkspaceAsync("knowledgeSources", new List<string> { "style-guide" }));
 
                 await _ide.TypeAsync("#prompt", "Which context is chosen?");
                 await _ide.ClickAsync("#send");
@@ -127,7 +118,7 @@ namespace WellaVik.Tests
             {
                 await _ide.Host.InvokeAsync(async () =>
                 {
-                    foreach (var key in new[] { "workspaceId", "stackId", "agentId", "knowledgeSources" }) await Controller.Chat.SetWorkspaceAsync(key, null);
+                    foreach (var key in new[] { "workspaceId", "stackId", "agentId", "knowledgeSources" }) await _ide.Controller.Chat.SetWorkspaceAsync(key, null);
                 });
             }
         }
@@ -162,7 +153,7 @@ namespace WellaVik.Tests
             object given = value == "list" ? new List<string> { "style-guide", null, "api-docs" } : JToken.Parse(value) is JValue v ? v.Value : JToken.Parse(value);
             try
             {
-                await _ide.Host.InvokeAsync(() => Controller.Chat.SetWorkspaceAsync(key, given));
+                await _ide.Host.InvokeAsync(() => _ide.Controller.Chat.SetWorkspaceAsync(key, given));
                 object stored = key == "agentBuiltIn" ? await _ide.Host.InvokeAsync(() => ProjectState.Instance.GetAgentBuiltInAsync())
                     : key == "knowledgeSources" ? await _ide.Host.InvokeAsync(() => ProjectState.Instance.GetKnowledgeSourcesAsync()) : (object)null;
                 Assert.Equal(expected, JsonConvert.SerializeObject(stored));
@@ -173,7 +164,7 @@ namespace WellaVik.Tests
             }
             finally
             {
-                await _ide.Host.InvokeAsync(async () => { await Controller.Chat.SetWorkspaceAsync("agentBuiltIn", false); await Controller.Chat.SetWorkspaceAsync("knowledgeSources", null); });
+                await _ide.Host.InvokeAsync(async () => { await _ide.Controller.Chat.SetWorkspaceAsync("agentBuiltIn", false); await _ide.Controller.Chat.SetWorkspaceAsync("knowledgeSources", null); });
             }
         }
 
@@ -222,21 +213,21 @@ namespace WellaVik.Tests
         public async Task RemoteFlagsAreFetchedOnceUntilCleanedAndLocalFlagsAreGiven()
         {
             await _ide.EnsureSignedInAsync();
-            var flags = await DataAsync("flags");
+            var flags = await _ide.DataAsync("flags");
             await _ide.CallBridgeAsync("cleanFeatureFlags");
             try
             {
                 Assert.Equal(flags.Count(), (await CallListAsync("getRemoteFeatureFlags")).Count);
                 var more = (JArray)flags.DeepClone();
                 more.Add(new JObject { ["domain"] = "chat", ["action"] = "history", ["active"] = true });
-                await PutDataAsync("flags", more);
+                await _ide.PutDataAsync("flags", more);
                 Assert.Equal(flags.Count(), (await CallListAsync("getRemoteFeatureFlags")).Count);
                 await _ide.CallBridgeAsync("cleanFeatureFlags");
                 Assert.Contains(await CallListAsync("getRemoteFeatureFlags"), f => (string)f["action"] == "history");
             }
             finally
             {
-                await PutDataAsync("flags", flags);
+                await _ide.PutDataAsync("flags", flags);
                 await _ide.CallBridgeAsync("cleanFeatureFlags");
             }
             var local = JObject.Parse((string)await _ide.CallBridgeAsync("getFeatureFlags"));
@@ -264,7 +255,7 @@ namespace WellaVik.Tests
                 {
                     GlobalState.Instance.ProjectIndexingMode = mode;
                     GlobalState.Instance.FeatureFlags = flags;
-                    return Controller.FeatureFlags.CanIndexFilesAsync();
+                    return _ide.Controller.FeatureFlags.CanIndexFilesAsync();
                 });
                 Assert.Equal(canIndex, result);
             }

@@ -6,9 +6,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using WellaVik.Clients;
+using WellaVik.Controllers;
 using WellaVik.Managers;
 using WellaVik.Models;
 using WellaVik.Options;
@@ -160,6 +162,16 @@ namespace WellaVik.Tests
         }
 
         public void WaitUntil(Func<bool> condition, int timeoutMs = 20000) => WaitUntil(() => Task.FromResult(condition()), timeoutMs);
+
+        /// <summary>The controller behind the page's bridge (Bridge keeps it private).</summary>
+        public BridgeController Controller => (BridgeController)typeof(Bridge)
+            .GetProperty("Controller", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Bridge);
+
+        /// <summary>A top-level part of the services stand-in's data, read or replaced while it runs.</summary>
+        public async Task<JToken> DataAsync(string name) => JToken.Parse(await Http.GetStringAsync(ServerUrl + "/_data/" + name));
+
+        public async Task PutDataAsync(string name, JToken value) =>
+            (await Http.PutAsync(ServerUrl + "/_data/" + name, new StringContent(value.ToString(Newtonsoft.Json.Formatting.None), System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
 
         /// <summary>What the services stand-in has received (events, uploads), from its debug endpoints.</summary>
         public async Task<JToken> ReceivedAsync(string what) => JToken.Parse(await Http.GetStringAsync(ServerUrl + "/api/_received/" + what));

@@ -245,22 +245,22 @@ namespace WellaVik.Tests
         {
             await _ide.EnsureSignedInAsync();
             await SetModeAsync("Relevant");
-            var settings = await DataAsync("settings");
+            var settings = await _ide.DataAsync("settings");
             var failing = (JObject)settings.DeepClone();
             failing["failUploads"] = 1;
-            await PutDataAsync("settings", failing);
+            await _ide.PutDataAsync("settings", failing);
             try
             {
                 var file = NewFile("class Retried { }");
                 _ide.Host.OpenDocument(file);
                 await WaitForUploadAsync(file, "class Retried { }");
-                Assert.Equal(0, (int)(await DataAsync("settings"))["failUploads"]);
+                Assert.Equal(0, (int)(await _ide.DataAsync("settings"))["failUploads"]);
                 Assert.Single(Entries(await UploadsAsync(), file));
                 _ide.Host.Close(file);
             }
             finally
             {
-                await PutDataAsync("settings", settings);
+                await _ide.PutDataAsync("settings", settings);
             }
         }
 
@@ -288,10 +288,6 @@ namespace WellaVik.Tests
         private async Task WaitForUploadAsync(string path, string content) =>
             _ide.WaitUntil(async () => Entries(await UploadsAsync(), path).Any(e => ((string)e["content"]).Replace("\r", "") == content), UploadTimeout);
 
-        private async Task<JToken> DataAsync(string name) => JToken.Parse(await _ide.Http.GetStringAsync(_ide.ServerUrl + "/_data/" + name));
-
-        private async Task PutDataAsync(string name, JToken value) =>
-            (await _ide.Http.PutAsync(_ide.ServerUrl + "/_data/" + name, new StringContent(value.ToString(Formatting.None), Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
     }
 
     /// <summary>

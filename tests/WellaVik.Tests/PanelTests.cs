@@ -24,7 +24,7 @@ namespace WellaVik.Tests
         public async Task TheViewStateSetThroughTheBridgeIsWhatThePageGivesBack()
         {
             // The controller every product class gets from the bridge (it holds the bridge's calls).
-            var controller = (BridgeController)typeof(Bridge).GetProperty("Controller", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_ide.Bridge);
+            var controller = _ide.Controller;
             var notification = new ChatAction { Type = ChatActionType.Link, Appearance = ChatActionAppearance.Primary, Label = "It's \"new\"", Value = "https://example.test/?a=1&b=2" };
 
             await _ide.Host.InvokeAsync(() => controller.SetStateAsync(new ViewState { Notification = notification, AuthError = "line 1\nline 2" }));

@@ -37,10 +37,10 @@ namespace WellaVik.Tests
         public async Task GetCommandsListsTheIdeQuickCommandsByCreatorThenTheVisibleChatCommands()
         {
             await _ide.EnsureSignedInAsync();
-            var saved = await DataAsync("quickCommands");
+            var saved = await _ide.DataAsync("quickCommands");
             var changed = (JArray)saved.DeepClone();
             changed.Add(JObject.Parse("{slug:'no-creator',name:'No creator',description:'Nobody wrote it',type:'IDE',visibilityLevel:'shared',returnType:'CHAT',steps:[]}"));
-            await PutDataAsync("quickCommands", changed);
+            await _ide.PutDataAsync("quickCommands", changed);
             try
             {
                 var commands = JArray.Parse((string)await _ide.CallBridgeAsync("getCommands"));
@@ -56,7 +56,7 @@ namespace WellaVik.Tests
             }
             finally
             {
-                await PutDataAsync("quickCommands", saved);
+                await _ide.PutDataAsync("quickCommands", saved);
             }
         }
 
@@ -163,10 +163,10 @@ namespace WellaVik.Tests
             await _ide.EnsureSignedInAsync();
             var slug = "slow-" + Guid.NewGuid().ToString("N").Substring(0, 6);
             var saved = await AddCommandAsync(slug, "{slug:'one',type:'LLM',prompt:'First step'}", "{slug:'two',type:'LLM',prompt:'Second step'}");
-            var settings = await DataAsync("settings");
+            var settings = await _ide.DataAsync("settings");
             var slow = (JObject)settings.DeepClone();
             slow["streamChunkDelayMs"] = 500;
-            await PutDataAsync("settings", slow);
+            await _ide.PutDataAsync("settings", slow);
             try
             {
                 var conversation = await NewChatAsync();
@@ -183,8 +183,8 @@ namespace WellaVik.Tests
             }
             finally
             {
-                await PutDataAsync("settings", settings);
-                await PutDataAsync("quickCommands", saved);
+                await _ide.PutDataAsync("settings", settings);
+                await _ide.PutDataAsync("quickCommands", saved);
             }
         }
 
@@ -273,7 +273,7 @@ namespace WellaVik.Tests
             }
             finally
             {
-                await PutDataAsync("quickCommands", saved);
+                await _ide.PutDataAsync("quickCommands", saved);
             }
         }
 
@@ -413,16 +413,12 @@ namespace WellaVik.Tests
 
         private async Task<JArray> AddCommandAsync(string slug, params string[] steps)
         {
-            var saved = (JArray)await DataAsync("quickCommands");
+            var saved = (JArray)await _ide.DataAsync("quickCommands");
             var changed = (JArray)saved.DeepClone();
             changed.Add(JObject.Parse($"{{slug:'{slug}',name:'{slug}',type:'IDE',visibilityLevel:'shared',returnType:'CHAT',useSelectedCode:false,customInputs:[],steps:[{string.Join(",", steps)}]}}"));
-            await PutDataAsync("quickCommands", changed);
+            await _ide.PutDataAsync("quickCommands", changed);
             return saved;
         }
 
-        private async Task<JToken> DataAsync(string name) => JToken.Parse(await _ide.Http.GetStringAsync(_ide.ServerUrl + "/_data/" + name));
-
-        private async Task PutDataAsync(string name, JToken value) =>
-            (await _ide.Http.PutAsync(_ide.ServerUrl + "/_data/" + name, new StringContent(value.ToString(Formatting.None), Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
     }
 }

@@ -60,11 +60,6 @@ namespace WellaVik.Tests
         private async Task<int> DevicesAsync(string realm) =>
             JArray.Parse(await _ide.Http.GetStringAsync(_ide.ServerUrl + "/identity/_devices")).Count(d => (string)d["realm"] == realm);
 
-        private async Task PutDataAsync(string name, JToken value) =>
-            (await _ide.Http.PutAsync(_ide.ServerUrl + "/_data/" + name, new StringContent(value.ToString(), Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
-
-        private async Task<JToken> DataAsync(string name) => JToken.Parse(await _ide.Http.GetStringAsync(_ide.ServerUrl + "/_data/" + name));
-
         private static readonly JArray SeedFreemium = JArray.Parse("[{\"id\":\"fa-1\",\"name\":\"Taken Name\",\"slug\":\"taken-name\",\"owner\":\"someone@else.test\"}]");
 
         [Theory]
@@ -111,7 +106,7 @@ namespace WellaVik.Tests
         public async Task EmailSignInStoresTheSessionEncryptedAndOpensTheChat()
         {
             await _ide.CallBridgeAsync("logout");
-            await PutDataAsync("freemiumAccounts", SeedFreemium);
+            await _ide.PutDataAsync("freemiumAccounts", SeedFreemium);
             var clientBefore = _ide.Host.Invoke(() => CodeBuddyClient.Instance);
             await _ide.EvalAsync("window.telemetryEvents = []");
 
@@ -129,7 +124,7 @@ namespace WellaVik.Tests
             Assert.NotSame(clientBefore, _ide.Host.Invoke(() => CodeBuddyClient.Instance));
             Assert.DoesNotContain(null, _ide.Host.Invoke(() => new object[] { WorkspaceClient.Instance, AgentClient.Instance, ProjectState.Instance }));
             _ide.WaitUntil(async () => ((JArray)await _ide.EvalAsync("window.telemetryEvents")).Any(e => (string)e["name"] == "login_success"));
-            var account = (await DataAsync("freemiumAccounts")).Single(a => (string)a["owner"] == "ana@acme.test");
+            var account = (await _ide.DataAsync("freemiumAccounts")).Single(a => (string)a["owner"] == "ana@acme.test");
             Assert.Equal("Ana Souza", (string)account["name"]);
             Assert.Equal("ana-souza", (string)account["slug"]);
         }
@@ -139,10 +134,10 @@ namespace WellaVik.Tests
         [InlineData("diego@acme.test", false, "The authorization request has timed out.")]
         public async Task UnauthorizedUserOrUnapprovedDeviceCodeFails(string email, bool approve, string message)
         {
-            var settings = await DataAsync("settings");
+            var settings = await _ide.DataAsync("settings");
             var shortCodes = settings.DeepClone();
             shortCodes["deviceCodeSeconds"] = 4;
-            await PutDataAsync("settings", shortCodes);
+            await _ide.PutDataAsync("settings", shortCodes);
             try
             {
                 var (url, session, error) = await LoginClientAsync(email, approve);
@@ -152,7 +147,7 @@ namespace WellaVik.Tests
             }
             finally
             {
-                await PutDataAsync("settings", settings);
+                await _ide.PutDataAsync("settings", settings);
             }
         }
 
@@ -189,13 +184,13 @@ namespace WellaVik.Tests
             await _ide.EnsureSignedInAsync();
             var accounts = (JArray)SeedFreemium.DeepClone();
             if (taken != null) accounts.Add(new JObject { ["name"] = taken, ["slug"] = SlugCreator.Create(taken), ["owner"] = "other@else.test" });
-            await PutDataAsync("freemiumAccounts", accounts);
+            await _ide.PutDataAsync("freemiumAccounts", accounts);
 
             var session = StoredSession();
             session.AccessTokenData = new Token { Name = name, GivenName = given, FamilyName = family };
             await _ide.Host.InvokeAsync(() => new AccountClient(_ide.ServerUrl + "/account").CreateAccountAsync(session));
 
-            var created = (await DataAsync("freemiumAccounts")).Single(a => (string)a["owner"] == "ana@acme.test");
+            var created = (await _ide.DataAsync("freemiumAccounts")).Single(a => (string)a["owner"] == "ana@acme.test");
             Assert.Matches(pattern, (string)created["name"]);
         }
 
