@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading.Tasks;
 using Microsoft.VisualStudio.StandIn;
 using Microsoft.Web.WebView2.Core;
 using WellaVik.Clients;
@@ -18,7 +19,7 @@ namespace WellaVik.Host
     /// does (that WPF control cannot be created under Mono, so its calls are made here on the
     /// WebView2 stand-in). Then each line of standard input is something a person does in the IDE.
     /// </summary>
-    internal static class Program
+    public static class Program
     {
         private const string Usage = "commands: signin <e-mail> | open <file> | select <from> <to> | type <text> (\\n for a new line) | save | "
             + "menu <ExplainCode|DocumentCode|RefactorCode|SmellCode|AddTestsToCode|QuickCommands|MainToolWindow> | "
@@ -38,32 +39,11 @@ namespace WellaVik.Host
             Directory.CreateDirectory(settings);
 
             var host = VisualStudioHost.Start(args[0], Path.Combine(settings, "settings.json"));
-            // What a person types in Tools > Options: every service URL on the stand-in.
-            host.SetOptions<LanviFenAIGeneral>(options =>
-            {
-                options.KeycloakUrl = services + "/identity";
-                options.AuthMigrationUrl = services + "/identity-migrated";
-                options.AccountUrl = services + "/account";
-                options.CodebuddyUrl = services + "/api";
-                options.AgentUrl = services + "/agent";
-                options.WorkspaceUrl = services + "/workspace";
-                options.DataIntegrationUrl = services + "/data";
-            });
+            host.SetOptions<LanviFenAIGeneral>(options => PointAtServices(options, services));
             host.OpenSolution();
             host.LoadPackage<WellaVikPackage>();
 
-            var controller = host.Run(async () =>
-            {
-                var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(settings, "WebView2"), new CoreWebView2EnvironmentOptions { AdditionalBrowserArguments = "--enable-gpu" });
-                var created = await environment.CreateCoreWebView2ControllerAsync(IntPtr.Zero);
-                var bridge = new Bridge();
-                bridge.Init(created.CoreWebView2);
-                created.CoreWebView2.AddHostObjectToScript("bridge", bridge.E2E);
-                var index = Path.Combine(Path.GetDirectoryName(typeof(Bridge).Assembly.Location), "Resources", "webview", "index.html");
-                created.CoreWebView2.Navigate(new Uri(index).AbsoluteUri);
-                new ThemeManager(created.CoreWebView2, "visualstudio");
-                return created;
-            });
+            var controller = host.Run(() => OpenChatPanelAsync(Path.Combine(settings, "WebView2")));
             var page = controller.CoreWebView2;
             Console.WriteLine("DevTools: " + page.DevToolsUrl);
             Console.WriteLine(Usage);
@@ -92,6 +72,58 @@ namespace WellaVik.Host
         }
 
         /// <summary>
+        /// What a person types in Tools > Options: every service URL on the services stand-in.
+        /// </summary>
+        public static void PointAtServices(LanviFenAIGeneral options, string services)
+        {
+            options.KeycloakUrl = services + "/identity";
+            options.AuthMigrationUrl = services + "/identity-migrated";
+            options.AccountUrl = services + "/account";
+            options.CodebuddyUrl = services + "/api";
+            options.AgentUrl = services + "/agent";
+            options.WorkspaceUrl = services + "/workspace";
+            options.DataIntegrationUrl = services + "/data";
+        }
+
+        /// <summary>
+        /// Opens the chat panel as MainToolWindowControl.InitializeWebViewAsync does, on the main
+        /// thread; the bridge is Bridge.Instance.
+        /// </summary>
+        public static async Task<CoreWebView2Controller> OpenChatPanelAsync(string userDataFolder)
+        {
+            var environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder, new CoreWebView2EnvironmentOptions { AdditionalBrowserArguments = "--enable-gpu" });
+            var controller = await environment.CreateCoreWebView2ControllerAsync(IntPtr.Zero);
+            var bridge = new Bridge();
+            bridge.Init(controller.CoreWebView2);
+            controller.CoreWebView2.AddHostObjectToScript("bridge", bridge.E2E);
+            var index = Path.Combine(Path.GetDirectoryName(typeof(Bridge).Assembly.Location), "Resources", "webview", "index.html");
+            controller.CoreWebView2.Navigate(new Uri(index).AbsoluteUri);
+            new ThemeManager(controller.CoreWebView2, "visualstudio");
+            return controller;
+        }
+
+        /// <summary>
+        /// Mono cannot open the verification URL (BrowserUtils), so the person's browser is played
+        /// here: LoginClient runs with a URL callback that opens the URL for that e-mail's user,
+        /// and the session is stored as sign-in stores it. Runs on the main thread.
+        /// </summary>
+        public static async Task<Session> SignInAsBrowserAsync(string email)
+        {
+            Session session = null;
+            Exception error = null;
+            await new LoginClient(ExtensionOptionsService.Instance.GetOptions().AccountUrl).LoginWithEmailAsync(email,
+                async url => (await Browser.GetAsync(url + "&email=" + Uri.EscapeDataString(email))).EnsureSuccessStatusCode(),
+                async s => session = s,
+                async e => error = e);
+            if (error != null) throw error;
+            SecretState.Instance.UserEmail = session.AccessTokenData.Email;
+            SecretState.Instance.Session = session;
+            return session;
+        }
+
+        private static readonly System.Net.Http.HttpClient Browser = new System.Net.Http.HttpClient();
+
+        /// <summary>
         /// Runs one command; false when the person quits.
         /// </summary>
         private static bool Do(VisualStudioHost host, CoreWebView2 page, string command, string rest)
@@ -103,16 +135,7 @@ namespace WellaVik.Host
                 case "quit":
                     return false;
                 case "signin":
-                    // Mono cannot open the verification URL (BrowserUtils), so the person's browser
-                    // is played here: the URL is opened for that user, the session stored as
-                    // sign-in stores it, and the page restores it through the product.
-                    Session session = null;
-                    Exception error = null;
-                    host.Run(async () => await new LoginClient(ExtensionOptionsService.Instance.GetOptions().AccountUrl).LoginWithEmailAsync(rest,
-                        async url => (await new System.Net.Http.HttpClient().GetAsync(url + "&email=" + Uri.EscapeDataString(rest))).EnsureSuccessStatusCode(),
-                        async s => session = s, async e => error = e));
-                    if (error != null) throw error;
-                    host.Run(() => { SecretState.Instance.UserEmail = session.AccessTokenData.Email; SecretState.Instance.Session = session; });
+                    var session = host.Run(() => SignInAsBrowserAsync(rest));
                     host.Run(() => page.ExecuteScriptAsync("chrome.webview.hostObjects.bridge.attemptToRestoreSession()"));
                     Console.WriteLine($"signed in as {session.AccessTokenData.Email}");
                     break;

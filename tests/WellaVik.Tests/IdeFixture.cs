@@ -9,11 +9,8 @@ using System.Net.Http;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using WellaVik.Clients;
+using WellaVik.Host;
 using WellaVik.Controllers;
-using WellaVik.Managers;
-using WellaVik.Models;
-using WellaVik.Options;
 using WellaVik.State;
 using Xunit;
 
@@ -35,7 +32,6 @@ namespace WellaVik.Tests
         public string SolutionFolder { get; }
         public Bridge Bridge { get; private set; }
         public CoreWebView2 Page { get; private set; }
-        public ThemeManager Theme { get; private set; }
         public HttpClient Http { get; } = new HttpClient();
 
         private readonly Process _server;
@@ -55,33 +51,14 @@ namespace WellaVik.Tests
             Host.OpenSolution();
             Package = Host.LoadPackage<WellaVikPackage>();
 
-            _controller = Host.Run(async () =>
-            {
-                var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(work, "WebView2"), new CoreWebView2EnvironmentOptions { AdditionalBrowserArguments = "--enable-gpu" });
-                var controller = await environment.CreateCoreWebView2ControllerAsync(IntPtr.Zero);
-                Page = controller.CoreWebView2;
-                Bridge = new Bridge();
-                Bridge.Init(Page);
-                Page.AddHostObjectToScript("bridge", Bridge.E2E);
-                var index = Path.Combine(Path.GetDirectoryName(typeof(Bridge).Assembly.Location), "Resources", "webview", "index.html");
-                Page.Navigate(new Uri(index).AbsoluteUri);
-                Theme = new ThemeManager(Page, "visualstudio");
-                return controller;
-            });
+            _controller = Host.Run(() => Program.OpenChatPanelAsync(Path.Combine(work, "WebView2")));
+            Page = _controller.CoreWebView2;
+            Bridge = Bridge.Instance;
             WaitUntil(async () => (string)await EvalAsync("typeof viewState") == "object");
         }
 
         /// <summary>What a person types in Tools > Options: every service URL on the stand-in.</summary>
-        public void PointAtServices(LanviFenAIGeneral options)
-        {
-            options.KeycloakUrl = ServerUrl + "/identity";
-            options.AuthMigrationUrl = ServerUrl + "/identity-migrated";
-            options.AccountUrl = ServerUrl + "/account";
-            options.CodebuddyUrl = ServerUrl + "/api";
-            options.AgentUrl = ServerUrl + "/agent";
-            options.WorkspaceUrl = ServerUrl + "/workspace";
-            options.DataIntegrationUrl = ServerUrl + "/data";
-        }
+        public void PointAtServices(LanviFenAIGeneral options) => Program.PointAtServices(options, ServerUrl);
 
         /// <summary>Runs a script in the page on the main thread and gives its JSON result.</summary>
         public async Task<JToken> EvalAsync(string script)
@@ -112,29 +89,13 @@ namespace WellaVik.Tests
         }
 
         /// <summary>
-        /// Mono cannot open the verification URL (PLAN.md), so the person's browser is played here:
-        /// LoginClient runs with a URL callback that opens the URL for that e-mail's user, and the
-        /// session is stored as sign-in stores it; attemptToRestoreSession then takes the page to
-        /// the chat view through the product.
+        /// Mono cannot open the verification URL (PLAN.md), so the person's browser is played as
+        /// the host's signin does; attemptToRestoreSession then takes the page to the chat view
+        /// through the product.
         /// </summary>
         public async Task SignInAsync(string email = "ana@acme.test")
         {
-            Session session = null;
-            Exception error = null;
-            await Host.InvokeAsync(async () =>
-            {
-                var client = new LoginClient(ExtensionOptionsService.Instance.GetOptions().AccountUrl);
-                await client.LoginWithEmailAsync(email,
-                    async verificationUrl => (await Http.GetAsync(verificationUrl + "&email=" + Uri.EscapeDataString(email))).EnsureSuccessStatusCode(),
-                    async s => session = s,
-                    async e => error = e);
-            });
-            if (error != null) throw error;
-            Host.Run(() =>
-            {
-                SecretState.Instance.UserEmail = session.AccessTokenData.Email;
-                SecretState.Instance.Session = session;
-            });
+            await Host.InvokeAsync(() => Program.SignInAsBrowserAsync(email));
             await CallBridgeAsync("attemptToRestoreSession");
             WaitUntil(async () => (string)(await StateAsync())["status"] == "authenticated");
         }
