@@ -407,7 +407,7 @@ namespace WellaVik.Managers
             foreach (var qc in allQCs)
             {
                 var creatorSuffix = qc.Creator is not null ? $" --by {qc.Creator}" : "";
-                result.Add(new ChatCommandDisplay(qc.Name, qc.Description + creatorSuffix));
+                result.Add(new ChatCommandDisplay(qc.Slug, qc.Description + creatorSuffix));
             }
 
             return result;

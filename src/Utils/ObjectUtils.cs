@@ -1,4 +1,6 @@
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace WellaVik.Utils
 {
@@ -27,10 +29,13 @@ namespace WellaVik.Utils
             if (obj == null)
                 return null;
 
-            // Only an exact List<T> matches. Other list types or element types give null rather
-            // than a conversion.
+            // An exact List<T> is given as it is; an array or list whose items are all T (or null)
+            // gives a List<T> of them. Other element types give null rather than a conversion.
             if (obj is List<T> list)
                 return list;
+
+            if (obj is IList items && items.Cast<object>().All(x => x is T || x == null && default(T) == null))
+                return items.Cast<T>().ToList();
 
             return null;
         }

@@ -201,6 +201,25 @@ namespace WellaVik.Tests
         }
 
         [Fact]
+        public async Task ASecondAllSetInOneChatIsShown()
+        {
+            var chatId = await NewChatAsync();
+            async Task<int> AllSetShownAsync() => (await ChatAsync(chatId))["chat"].Count(e => ((string)e["content"])?.StartsWith("All set!") == true);
+            try
+            {
+                await SendFromPageAsync("/set stack stack-web");
+                _ide.WaitUntil(async () => await AllSetShownAsync() == 1);
+                // Message.AllSet is one shared entry, so the second answer has the same id.
+                await SendFromPageAsync("/set stack stack-dotnet");
+                _ide.WaitUntil(async () => await AllSetShownAsync() == 2);
+            }
+            finally
+            {
+                await CommandAsync("/unset stack");
+            }
+        }
+
+        [Fact]
         public async Task HelpListsEveryCommandWithItsOptionsAndOnlyVisibleOnesAreOffered()
         {
             await _ide.EnsureSignedInAsync();

@@ -97,10 +97,8 @@ namespace WellaVik.Tests
                 await _ide.ClickAsync("#ks-doc-open");
                 _ide.WaitUntil(async () => ((string)await TextAsync("#doc-body")).Contains("PascalCase"));
                 _ide.WaitUntil(async () => await _ide.Host.InvokeAsync(() => ProjectState.Instance.GetAgentIdAsync()) == "agent-reviewer"
-                    && await _ide.Host.InvokeAsync(() => ProjectState.Instance.GetStackIdAsync()) == "stack-dotnet");
-                // The page's array reaches setWorkspace as JSON, which ObjectUtils.ToList does not take
-                // (first commit); the program's own List<string> does.
-                await _ide.Host.InvokeAsync(() => _ide.Controller.Chat.SetWorkspaceAsync("knowledgeSources", new List<string> { "style-guide" }));
+                    && await _ide.Host.InvokeAsync(() => ProjectState.Instance.GetStackIdAsync()) == "stack-dotnet"
+                    && (await _ide.Host.InvokeAsync(() => ProjectState.Instance.GetKnowledgeSourcesAsync()))?.Contains("style-guide") == true);
 
                 await _ide.TypeAsync("#prompt", "Which context is chosen?");
                 await _ide.ClickAsync("#send");
@@ -142,15 +140,16 @@ namespace WellaVik.Tests
         [InlineData("agentBuiltIn", "true", "true")]
         [InlineData("agentBuiltIn", "\"True\"", "true")]
         [InlineData("agentBuiltIn", "\"yes\"", "false")]
-        [InlineData("knowledgeSources", "list", "[\"style-guide\",\"api-docs\"]")]
-        [InlineData("knowledgeSources", "[\"style-guide\"]", "[]")]
+        [InlineData("knowledgeSources", "[\"style-guide\",null,\"api-docs\"]", "[\"style-guide\",\"api-docs\"]")]
+        [InlineData("knowledgeSources", "[\"style-guide\",1]", "[]")]
         [InlineData("knowledgeSources", "null", "[]")]
         [InlineData("color", "\"red\"", "null")]
         public async Task SetWorkspaceConvertsItsValues(string key, string value, string expected)
         {
             await _ide.EnsureSignedInAsync();
             await _ide.EvalAsync("window.telemetryEvents = []");
-            object given = value == "list" ? new List<string> { "style-guide", null, "api-docs" } : JToken.Parse(value) is JValue v ? v.Value : JToken.Parse(value);
+            // As the bridge hands them on: a plain value, or a page's array as an object[].
+            object given = JToken.Parse(value) is JValue v ? v.Value : JToken.Parse(value).Select(t => ((JValue)t).Value).ToArray();
             try
             {
                 await _ide.Host.InvokeAsync(() => _ide.Controller.Chat.SetWorkspaceAsync(key, given));

@@ -89,9 +89,9 @@ namespace WellaVik.Tests
         }
 
         /// <summary>
-        /// Mono cannot open the verification URL (PLAN.md), so the person's browser is played as
-        /// the host's signin does; attemptToRestoreSession then takes the page to the chat view
-        /// through the product.
+        /// Mono cannot open the verification URL (README, "What cannot run here"), so the person's
+        /// browser is played as the host's signin does; attemptToRestoreSession then takes the page
+        /// to the chat view through the product.
         /// </summary>
         public async Task SignInAsync(string email = "ana@acme.test")
         {

@@ -169,6 +169,29 @@ namespace WellaVik.Tests
         }
 
         [Fact]
+        public async Task IgnoreFileInThePageTakesAPathRelativeToTheProject()
+        {
+            await _ide.EnsureSignedInAsync();
+            File.Delete(IgnoreFile);
+            try
+            {
+                await _ide.EvalAsync("viewState.set({ sideBarOpen: false })");
+                await _ide.ClickAsync("#toggle-side");
+                _ide.WaitUntil(async () => ((string)await _ide.EvalAsync("document.getElementById('project-name').textContent")).StartsWith("Project: "));
+                await _ide.TypeAsync("#file-path", "src/build.log");
+                await _ide.ClickAsync("#ignore-file");
+                _ide.WaitUntil(() => _ide.Host.ActiveDocumentPath == IgnoreFile);
+                Assert.Equal("src/build.log", File.ReadAllLines(IgnoreFile).Single());
+            }
+            finally
+            {
+                if (_ide.Host.OpenDocuments.Contains(IgnoreFile)) _ide.Host.Close(IgnoreFile);
+                File.Delete(IgnoreFile);
+                _ide.Host.Run(() => ProjectIndexingManager.Instance.ReloadRules());
+            }
+        }
+
+        [Fact]
         public async Task ForcingAFileSendsItEvenUnchanged()
         {
             await _ide.EnsureSignedInAsync();
@@ -281,7 +304,7 @@ namespace WellaVik.Tests
 
         private async Task<List<JToken>> UploadsAsync() => (await _ide.ReceivedAsync("uploads")).ToList();
 
-        // The archives name entries by file name only (gaps.md §6.15).
+        // The archives name entries by file name only (ZipBuilder's CreateEntry(fileInfo.Name)).
         private static IEnumerable<JToken> Entries(IEnumerable<JToken> uploads, string path) =>
             uploads.SelectMany(u => u["entries"]).Where(e => (string)e["name"] == Path.GetFileName(path));
 

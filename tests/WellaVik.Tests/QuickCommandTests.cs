@@ -47,7 +47,7 @@ namespace WellaVik.Tests
                 var names = commands.Select(c => (string)c["command"]).ToList();
 
                 // The server's IDE commands first (not the REMOTE one), each with its creator.
-                Assert.Equal(new[] { "Add license header", "Log after code", "No creator", "Rename symbol", "Summary before code" }, names.Take(5));
+                Assert.Equal(new[] { "add-license-header", "log-after", "no-creator", "rename-symbol", "summary-before" }, names.Take(5));
                 Assert.Equal("Fetches the license line and puts it above the selected code --by ana@acme.test", (string)commands[0]["description"]);
                 Assert.Equal("Nobody wrote it", (string)commands[2]["description"]);
                 Assert.DoesNotContain("Explain in chat", names);
@@ -138,7 +138,12 @@ namespace WellaVik.Tests
             await _ide.EnsureSignedInAsync();
             var first = await NewChatAsync();
 
-            await SendAsync("/rename-symbol");
+            // Picked from the page's command list, as a person does.
+            const string item = "#commands .command[data-cmd='/rename-symbol']";
+            await _ide.TypeAsync("#prompt", "/");
+            _ide.WaitUntil(async () => (bool)await _ide.EvalAsync($"!document.getElementById('commands').hidden && !!document.querySelector({IdeFixture.JsonString(item)})"));
+            await _ide.ClickAsync(item);
+            await _ide.ClickAsync("#send");
             JToken flowChat = null;
             _ide.WaitUntil(async () => (flowChat = await ActiveWorkspaceAsync())?["quickCommandFlow"]?.Type == JTokenType.Object);
             var conversation = (string)flowChat["conversationId"];

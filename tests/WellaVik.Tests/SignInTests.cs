@@ -40,7 +40,7 @@ namespace WellaVik.Tests
             SecretState.Instance.Session = copy;
         });
 
-        /// <summary>LoginClient's e-mail flow, the browser played when approve (Mono cannot open URLs: PLAN.md).</summary>
+        /// <summary>LoginClient's e-mail flow, the browser played when approve (Mono cannot open URLs: README, "What cannot run here").</summary>
         private async Task<(string url, Session session, Exception error)> LoginClientAsync(string email, bool approve)
         {
             string url = null;
@@ -92,7 +92,7 @@ namespace WellaVik.Tests
             }
             else
             {
-                // A device code was requested for the tenant; Mono's failure to open its URL (PLAN.md) is the error shown.
+                // A device code was requested for the tenant; Mono's failure to open its URL (README, "What cannot run here") is the error shown.
                 Assert.Equal(devices + 1, await DevicesAsync(realm));
                 var opening = Record.Exception(() => BrowserUtils.OpenExternalURL(_ide.ServerUrl + "/identity/realms/" + realm + "/device"));
                 Assert.Equal(opening.Message, shown);

@@ -258,7 +258,12 @@ namespace Microsoft.Web.WebView2.Core
             for (var i = 0; i < parameters.Length; i++)
             {
                 var type = parameters[i].ParameterType;
-                if (i < args.Count && args[i].Type != JTokenType.Null && args[i].Type != JTokenType.Undefined)
+                if (i < args.Count && type == typeof(object) && args[i] is JArray array)
+                {
+                    // As WebView2 does: a JavaScript array given for an object comes as an object[] of its values.
+                    values[i] = array.Select(item => item.ToObject<object>()).ToArray();
+                }
+                else if (i < args.Count && args[i].Type != JTokenType.Null && args[i].Type != JTokenType.Undefined)
                 {
                     values[i] = args[i].ToObject(type);
                 }
