@@ -389,6 +389,9 @@ namespace WellaVik.Clients
                             ReportQuickCommandExecution(quickCommand.Name, step.Slug, stepIndex, maxSteps, twd, false, true);
                             throw new OperationCanceledException();
                         }
+
+                        // A failed step ends the run; later steps would read its missing result.
+                        throw;
                     }
 
                     // After the loop stepIndex equals maxSteps, which is the stepNumber sent in

@@ -251,29 +251,32 @@ namespace WellaVik.Tests
         // ----- rules -----
 
         [Fact]
-        public async Task TheStepLoopRunsInOrderPassesResultsOnAndGoesPastAFailingStep()
+        public async Task TheStepLoopRunsInOrderPassesResultsOnAndStopsAtAFailingStep()
         {
             await _ide.EnsureSignedInAsync();
             var slug = "steps-" + Guid.NewGuid().ToString("N").Substring(0, 6);
             var saved = await AddCommandAsync(slug,
                 "{slug:'first',type:'FETCH',method:'POST',url:'/api/echo',headers:{'X-Kind':'k'},data:'one'}",
+                "{slug:'use',type:'LLM',prompt:'Use {{first.data}} end'}",
                 "{slug:'broken',type:'FETCH',method:'GET',url:'/api/echo?status=500',headers:{}}",
-                "{slug:'last',type:'LLM',prompt:'Use {{first.data}} and {{broken.status}} end'}");
+                "{slug:'last',type:'LLM',prompt:'After {{broken.status}}'}");
             try
             {
                 var results = new Dictionary<string, QuickCommandExecution>();
-                var (result, dialog) = await RunStepsAsync(slug, results, cancelDialog: false, cancelToken: false);
+                var dialogs = _ide.Host.WaitDialogs.Count;
 
-                Assert.StartsWith("You asked: Use one and  end", result);
-                Assert.Equal(new[] { "first", "last" }, results.Keys.OrderBy(k => k));
+                // The failed step fails the run: no later step, no formatted result.
+                var error = await Assert.ThrowsAnyAsync<Exception>(() => RunStepsAsync(slug, results, cancelDialog: false, cancelToken: false));
+                Assert.Contains("Failed to execute step \"broken\"", error.Message);
+                Assert.Equal(new[] { "first", "use" }, results.Keys.OrderBy(k => k));
+                Assert.StartsWith("You asked: Use one end", Assert.IsAssignableFrom<QuickCommandLLMResponse>(results["use"]).Answer);
                 var fetched = Assert.IsAssignableFrom<QuickCommandFetchResponse>(results["first"]);
                 Assert.Equal(200, fetched.Status);
                 Assert.Equal("k", fetched.Headers.Single(h => h.Key.Equals("X-Echo-Kind", StringComparison.OrdinalIgnoreCase)).Value);
-                var progress = dialog.Texts.Where(t => t.StartsWith("Current step") || t.StartsWith("Step ")).ToList();
+                var progress = _ide.Host.WaitDialogs.Skip(dialogs).Single().Texts.Where(t => t.StartsWith("Current step") || t.StartsWith("Step ")).ToList();
                 Assert.Equal(new[]
                 {
-                    "Current step \"first\" - 1 of 4 steps", "Current step \"broken\" - 2 of 4 steps",
-                    "Current step \"last\" - 3 of 4 steps", "Step 4 of 4 - Formatting results...",
+                    "Current step \"first\" - 1 of 5 steps", "Current step \"use\" - 2 of 5 steps", "Current step \"broken\" - 3 of 5 steps",
                 }, progress);
             }
             finally
@@ -409,9 +412,8 @@ namespace WellaVik.Tests
                 twd.StartWaitDialog("LanviFen AI", "steps", "", null, "", 1, true, true);
                 dialog = _ide.Host.WaitDialogs.Last();
                 if (cancelDialog) dialog.Cancel();
-                var run = await CodeBuddyClient.Instance.RunQuickCommandAsync(input, twd, source.Token);
-                ThreadedWaitDialogHelper.EndWaitDialog(twd);
-                return run.Result;
+                try { return (await CodeBuddyClient.Instance.RunQuickCommandAsync(input, twd, source.Token)).Result; }
+                finally { ThreadedWaitDialogHelper.EndWaitDialog(twd); }
             });
             return (result, dialog);
         }
