@@ -16,9 +16,12 @@ namespace WellaVik.Converters
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            // A value already in place is kept, and the incoming token is left unread.
+            // A value already in place is kept, and the incoming value is skipped.
             if (existingValue != null)
+            {
+                reader.Skip();
                 return existingValue;
+            }
 
             try
             {

@@ -324,6 +324,16 @@ namespace WellaVik.Tests
             Assert.Equal((201, "d", "b"), (fetch.Status, fetch.Data, fetch.Headers["X-A"]));
             Assert.Equal("v", Assert.IsType<CustomInputAnswer>(back["object"]).Value);
             Assert.Throws<JsonSerializationException>(() => JsonConvert.DeserializeObject<Dictionary<string, QuickCommandExecution>>("{\"x\":{\"other\":1}}", converter));
+
+            // A value already in place is kept, and what follows it is still read.
+            var holder = JsonConvert.DeserializeObject<Holder>("{\"Kept\":{\"value\":\"new\"},\"Next\":\"n\"}", converter);
+            Assert.Equal(("old", "n"), (((CustomInputAnswer)holder.Kept).Value, holder.Next));
+        }
+
+        private class Holder
+        {
+            public QuickCommandExecution Kept { get; set; } = new CustomInputAnswer { Value = "old" };
+            public string Next { get; set; }
         }
 
         [Fact]
