@@ -76,16 +76,16 @@ namespace WellaVik.Controllers
         {
             var flow = await GetFlowAsync();
 
-            // In a flow while inputs remain; with zero inputs the flow is immediately finished, so
-            // this returns false and AllowContinueAsync returns true.
-            return flow != null && flow.Current < flow.CustomInputs!.Count;
+            // In a flow while inputs remain; with zero or no inputs the flow is immediately
+            // finished, so this returns false and AllowContinueAsync returns true.
+            return flow != null && flow.Current < (flow.CustomInputs?.Count ?? 0);
         }
 
         public async Task<bool> AllowContinueAsync()
         {
             var flow = await GetFlowAsync();
 
-            return flow != null && !(flow.Current < flow.CustomInputs!.Count);
+            return flow != null && !(flow.Current < (flow.CustomInputs?.Count ?? 0));
         }
 
         public async Task StartQuickCommandFlowAsync(QuickCommand qc)
@@ -174,7 +174,7 @@ namespace WellaVik.Controllers
         {
             // After the last answer, the command is looked up again by slug, so a command no
             // longer visible to the IDE throws instead of running.
-            if (flow.Current >= flow.CustomInputs!.Count)
+            if (flow.Current >= (flow.CustomInputs?.Count ?? 0))
             {
                 var commands = await CodeBuddyClient.Instance!.ListQuickCommandsByVisibilityAsync(VisibilityType.All, "IDE");
 

@@ -249,7 +249,7 @@ namespace WellaVik.Managers
                     await CreateNewChatWorkspaceAsync(quickCommandResult.ConversationId, quickCommandResult.Result, userMessage + content);
                 }
             }
-            catch (OperationCanceledException)
+            catch (Exception ex) when (ex.InnerException is OperationCanceledException)
             {
                 var entry = ChatEntry.CreateTextEntry($@"Command was canceled.");
                 await _bridge.SetActiveChatWorkspaceAsync(new ChatWorkspace
@@ -330,10 +330,12 @@ namespace WellaVik.Managers
             currentTWD = twd;
             cancellationSource = new CancellationTokenSource();
 
-            var quickCommand = await Clients.CodeBuddyClient.Instance.GetQuickCommandBySlugAsync(slug);
+            QuickCommand? quickCommand = null;
 
             try
             {
+                quickCommand = await Clients.CodeBuddyClient.Instance.GetQuickCommandBySlugAsync(slug);
+
                 Dictionary<string, QuickCommandExecution>? customInputs = null;
 
                 if (quickCommand.CustomInputs?.Count > 0)
@@ -386,7 +388,7 @@ namespace WellaVik.Managers
                 Console.WriteLine(ex.StackTrace);
                 await ToastNotificationManager.Instance.ShowNotificationAsync(
                         title: "LanviFen AI - Error",
-                        message: $@"Error while running Quick Command ""{quickCommand.Name ?? quickCommand.Slug ?? ""}.",
+                        message: $@"Error while running Quick Command ""{quickCommand?.Name ?? quickCommand?.Slug ?? slug}.",
                         level: ToastLevel.Error,
                         durationInSeconds: 5
                 );

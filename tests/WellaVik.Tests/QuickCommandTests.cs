@@ -359,7 +359,26 @@ namespace WellaVik.Tests
             var answers = await _ide.Host.InvokeAsync(() => flow.GetInputsObjectAsync());
             Assert.Equal("new-name", answers.Keys.Single());
             Assert.Equal("Total", ((CustomInputAnswer)answers["new-name"]).Value);
+
+            // A command without an input list starts a flow that is already finished.
+            await _ide.Host.InvokeAsync(() => flow.StartQuickCommandFlowAsync(new QuickCommand { Slug = "no-inputs", Name = "No inputs" }));
+            Assert.False(await _ide.Host.InvokeAsync(() => flow.IsInFlowAsync()));
+            Assert.True(await _ide.Host.InvokeAsync(() => flow.AllowContinueAsync()));
             await NewChatAsync();
+        }
+
+        [Fact]
+        public async Task ARunWhoseCommandCannotBeFetchedEndsItsWaitDialog()
+        {
+            await _ide.EnsureSignedInAsync();
+            // The service answers an unknown slug with an empty body, and a path it lacks with 404.
+            foreach (var slug in new[] { "no-such-command", "no-such/command" })
+            {
+                var dialogs = _ide.Host.WaitDialogs.Count;
+                await _ide.Host.InvokeAsync(() => QuickCommandsManager.Instance.StartRunCommandAsync(slug, slug, ""));
+                var dialog = _ide.Host.WaitDialogs.Skip(dialogs).Single();
+                Assert.True(!dialog.IsOpen && dialog.IsDisposed);
+            }
         }
 
         // ----- helpers -----
