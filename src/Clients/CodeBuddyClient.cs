@@ -212,7 +212,7 @@ namespace WellaVik.Clients
             // GET and HEAD are sent without a body.
             string? dataResponse = method == "get" || method == "head" ? null : formattedFetchResponse.Data;
 
-            var request = new HttpRequestMessage(new HttpMethod(method), formattedFetchResponse.Url)
+            using var request = new HttpRequestMessage(new HttpMethod(method), formattedFetchResponse.Url)
             {
                 Content = dataResponse != null ? new StringContent((string)dataResponse) : null
             };
@@ -222,7 +222,7 @@ namespace WellaVik.Clients
                 request.Headers.Add(item.Key, item.Value);
             }
 
-            var response = await httpClient.SendAsync(request);
+            using var response = await httpClient.SendAsync(request);
 
             // Any non-success status aborts this step, and the status is not returned.
             if (!response.IsSuccessStatusCode)

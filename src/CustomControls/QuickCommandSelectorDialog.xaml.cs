@@ -35,6 +35,7 @@ namespace WellaVik.CustomControls
 
         public ObservableCollection<QuickCommandDialogOption> Options { get; set; }
         public QuickCommandDialogOption SelectedOption { get; private set; }
+        private VisibilityType loadingVisibility;
 
         public QuickCommandSelectorDialog()
         {
@@ -64,7 +65,11 @@ namespace WellaVik.CustomControls
 
             _ = ExtensionOptionsService.Instance.GetOptions();
 
+            loadingVisibility = visibility;
             var qcs = await CodeBuddyClient.Instance.ListQuickCommandsByVisibilityAsync(visibility, "IDE");
+
+            // A later load for another visibility owns the list; this older answer is dropped.
+            if (loadingVisibility != visibility) return;
 
             // Missing creator or description is shown as "-Not provided-", and a null
             // UseSelectedCode counts as No.

@@ -29,13 +29,12 @@ namespace WellaVik.Utils
         public static string Create(string name)
         {
             // Only spaces become hyphens. Other whitespace and punctuation are stripped by the
-            // final regex instead.
+            // next regex instead.
             var result = RemoveDiacritics(name).ToLowerInvariant().Replace(" ", "-");
-            // Collapses hyphen runs ("a---b" becomes "a-b") before stripping. Removing characters
-            // can create new runs, so "a - b" becomes "a---b", then "a-b", but "a-&-b" ends as
-            // "a--b".
-            result = new Regex(@"(-)+", RegexOptions.None).Replace(result, @"$1");
+            // Strips the rest, then collapses hyphen runs ("a---b" becomes "a-b"), so the runs that
+            // stripping creates go too: "a - b" and "a & b" both end as "a-b".
             result = new Regex(@"[^a-z-\d]", RegexOptions.None).Replace(result, @"");
+            result = new Regex(@"(-)+", RegexOptions.None).Replace(result, @"$1");
 
             return result;
         }

@@ -82,8 +82,7 @@ namespace WellaVik.Commands.ContextMenu
             }
 
             var dialog = new QuickCommandSelectorDialog();
-            // .Result blocks the UI thread until the DTE service resolves.
-            var dte = (DTE)ServiceProvider.GetServiceAsync(typeof(DTE)).Result;
+            var dte = (DTE)await ServiceProvider.GetServiceAsync(typeof(DTE));
             var interop = new WindowInteropHelper(dialog);
 
             // Owning the WPF dialog to the IDE main window keeps it modal to and centred over the
