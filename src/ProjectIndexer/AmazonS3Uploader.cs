@@ -104,11 +104,11 @@ namespace WellaVik.ProjectIndexer
                                 {
                                     // Upload the file to the pre-signed url
                                     await SendZipToS3Async(fileName, zip.Key, upload.Url, upload.form);
-                                    // Reads the stored times, updates them and writes them back.
-                                    // Groups running at the same time can do this in between each
-                                    // other.
-                                    var indexedFiles = await ProjectState.Instance.GetIndexedFilesAsync() ?? new Dictionary<string, long>();
+                                    // Reads the stored times, updates them and writes them back,
+                                    // all on the main thread, where these calls do not yield, so
+                                    // groups finishing together cannot overwrite each other.
                                     await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
+                                    var indexedFiles = await ProjectState.Instance.GetIndexedFilesAsync() ?? new Dictionary<string, long>();
                                     var projectBasePath = ProjectHelper.Instance.GetCurrentFolderPath();
                                     foreach (var item in zip.Value)
                                     {
@@ -142,7 +142,9 @@ namespace WellaVik.ProjectIndexer
             }
             catch (Exception ex)
             {
+                // Rethrown so the batch fails and is retried, instead of passing as uploaded.
                 Console.Error.WriteLine("Exception occurred while sending files to S3: " + ex.Message);
+                throw;
             }
         }
     }

@@ -61,6 +61,9 @@ namespace WellaVik.ProjectIndexer
                     _cancellationTokenSource = _cancellationTokenSource ?? new CancellationTokenSource();
 
                     var token = _cancellationTokenSource.Token;
+                    // Set under the lock before the loop starts, so a second call cannot start
+                    // another loop.
+                    _isProcessing = true;
                     Task.Run(() => ProcessQueueAsync(token), token);
                 }
             }
@@ -96,42 +99,48 @@ namespace WellaVik.ProjectIndexer
         /// </summary>
         private async Task ProcessQueueAsync(CancellationToken token)
         {
-            while (_fileQueue.Any())
+            try
             {
-                if (token.IsCancellationRequested)
+                while (_fileQueue.Any())
                 {
-                    _isProcessing = false;
-                    break;
-                }
-                _isProcessing = true;
-                // Takes up to 5000 paths per batch; removing them from _fileSet lets those paths
-                // be queued again later.
-                List<string> batch = DequeueBatch(5000);
-                // Waits for one of the 10 semaphore slots; the batch runs without being awaited,
-                // so the loop can move on.
-                await _semaphore.WaitAsync(token);
-                Task.Run(async () =>
-                {
-                    try
+                    if (token.IsCancellationRequested)
                     {
-                        // Batches taken while signed out are dropped, not put back in the queue.
-                        if (await SessionManager.Instance?.IsAuthenticatedAsync() == true)
+                        _isProcessing = false;
+                        break;
+                    }
+                    _isProcessing = true;
+                    // Takes up to 5000 paths per batch; removing them from _fileSet lets those paths
+                    // be queued again later.
+                    List<string> batch = DequeueBatch(5000);
+                    // Waits for one of the 10 semaphore slots; the batch runs without being awaited,
+                    // so the loop can move on.
+                    await _semaphore.WaitAsync(token);
+                    Task.Run(async () =>
+                    {
+                        try
                         {
-                            await ProcessBatchWithRetryAsync(batch, token);
+                            // Batches taken while signed out are dropped, not put back in the queue.
+                            if (await SessionManager.Instance?.IsAuthenticatedAsync() == true)
+                            {
+                                await ProcessBatchWithRetryAsync(batch, token);
+                            }
                         }
-                    }
-                    finally
-                    {
-                        // Released in finally so a failed batch cannot permanently use up a slot.
-                        _semaphore.Release();
-                    }
-                }, token);
-                // The 15 second pause comes before the queue is checked again; cancelling the
-                // token ends it early by throwing.
-                await Task.Delay(TimeSpan.FromMilliseconds(15000), token);
+                        finally
+                        {
+                            // Released in finally so a failed batch cannot permanently use up a slot.
+                            _semaphore.Release();
+                        }
+                    }, token);
+                    // The 15 second pause comes before the queue is checked again; cancelling the
+                    // token ends it early by throwing.
+                    await Task.Delay(TimeSpan.FromMilliseconds(15000), token);
+                }
             }
-
-            _isProcessing = false;
+            finally
+            {
+                // Also on cancellation, which throws out of the waits above.
+                _isProcessing = false;
+            }
         }
 
         private List<string> DequeueBatch(int maxBatchSize)
@@ -160,7 +169,7 @@ namespace WellaVik.ProjectIndexer
             {
                 try
                 {
-                    ProcessBatch(batch, token);
+                    await ProcessBatchAsync(batch, token);
                     break;
                 }
                 catch (Exception ex)
@@ -181,10 +190,10 @@ namespace WellaVik.ProjectIndexer
         }
 
         /// <summary>
-        /// Registers a cancellable progress entry in the IDE task status center and hands the
-        /// upload of this batch to it.
+        /// Registers a cancellable progress entry in the IDE task status center, hands the upload
+        /// of this batch to it and waits for the upload.
         /// </summary>
-        private void ProcessBatch(List<string> batch, CancellationToken token)
+        private async Task ProcessBatchAsync(List<string> batch, CancellationToken token)
         {
             var taskCenter = Microsoft.VisualStudio.Shell.ServiceProvider.GlobalProvider.GetService(typeof(SVsTaskStatusCenterService)) as IVsTaskStatusCenterService;
             var taskHandlerOptions = new TaskHandlerOptions
@@ -200,9 +209,11 @@ namespace WellaVik.ProjectIndexer
             var taskHandler = taskCenter.PreRegister(taskHandlerOptions, taskProgressData);
             using (var t = new IndexingTask(batch.ToArray()))
             {
-                // The task is registered without being awaited, so this method returns before the
-                // upload finishes.
-                taskHandler.RegisterTask(t.ProcessFilesAsync(taskProgressData, taskHandler));
+                // Awaited, so a failed upload reaches the retry and the semaphore slot is held until
+                // the upload finishes.
+                var task = t.ProcessFilesAsync(taskProgressData, taskHandler);
+                taskHandler.RegisterTask(task);
+                await task;
             }
         }
         #endregion

@@ -1,9 +1,12 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.TaskStatusCenter;
+using Microsoft.VisualStudio.Threading;
 using WellaVik.Enums;
 using WellaVik.Handlers;
+using WellaVik.Helpers;
 using WellaVik.State;
 using WellaVik.Utils;
 
@@ -33,9 +36,14 @@ namespace WellaVik.ProjectIndexer
                     handler.Progress.Report(data);
                 };
 
+                // The project folder is read on the main thread; zipping runs off it again.
+                await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
+                var projectBasePath = ProjectHelper.Instance.GetCurrentFolderPath();
+                await TaskScheduler.Default;
+
                 // The extra step passed here leaves room for the upload steps, so zipping never
                 // reports 100 percent.
-                var zips = ZipBuilder.Build(_filePaths, reportProgress, 1);
+                var zips = ZipBuilder.Build(_filePaths, projectBasePath, reportProgress, 1);
 
                 await AmazonS3Uploader.SendFilesToAmazonS3Async(_filePaths, zips, reportProgress);
 
@@ -45,7 +53,9 @@ namespace WellaVik.ProjectIndexer
             }
             catch (Exception ex)
             {
+                // Rethrown so the task fails in the task status center and the batch is retried.
                 Console.Error.WriteLine("Exception occurred while executing GetTaskAsync: " + ex.Message);
+                throw;
             }
         }
 

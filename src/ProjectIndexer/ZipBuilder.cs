@@ -19,8 +19,9 @@ namespace WellaVik.ProjectIndexer
         /// <summary>
         /// Returns each archive's bytes together with the paths it holds. The limit counts
         /// uncompressed file sizes, and a single file over 10 MB still gets an archive of its own.
+        /// Entries are named by their path under the project folder.
         /// </summary>
-        public static Dictionary<byte[], IEnumerable<string>> Build(IEnumerable<string> filePaths, ProgressReporterHandler OnReportProgress = null, int extraSteps = 0)
+        public static Dictionary<byte[], IEnumerable<string>> Build(IEnumerable<string> filePaths, string projectBasePath, ProgressReporterHandler OnReportProgress = null, int extraSteps = 0)
         {
             MemoryStream zipMs = new MemoryStream();
             var zips = new Dictionary<byte[], IEnumerable<string>>();
@@ -36,9 +37,9 @@ namespace WellaVik.ProjectIndexer
                 {
                     OnReportProgress?.Invoke(totalFiles + extraSteps, currentCount + 1);
                     var fileInfo = new FileInfo(filePath);
-                    // An archive that is still empty is flushed too when the first file alone is
-                    // over the limit, which adds an empty archive.
-                    if (currentSize + fileInfo.Length > MAX_ZIP_SIZE)
+                    // An archive that is still empty is not flushed, so a first file over the
+                    // limit goes into it alone.
+                    if (currentSize + fileInfo.Length > MAX_ZIP_SIZE && indexedFiles.Count > 0)
                     {
                         // The archive has to be disposed before ToArray, because disposing writes
                         // the central directory.
@@ -53,9 +54,9 @@ namespace WellaVik.ProjectIndexer
                         currentSize = 0;
                     }
 
-                    // Entries use only the file name, so files with the same name in different
-                    // folders land as separate entries with the same name.
-                    ZipArchiveEntry entry = archive.CreateEntry(fileInfo.Name);
+                    // Entries keep the path under the project folder, so files with the same name
+                    // in different folders stay apart.
+                    ZipArchiveEntry entry = archive.CreateEntry(filePath.Replace(projectBasePath, "").Replace('\\', '/').TrimStart('/'));
                     entry.LastWriteTime = fileInfo.LastWriteTime;
                     indexedFiles.Add(filePath);
                     using (Stream entryStream = entry.Open())

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Microsoft.VisualStudio.TaskStatusCenter;
 using WellaVik.Managers;
 using WellaVik.ProjectIndexer;
 using WellaVik.State;
@@ -61,7 +62,7 @@ namespace WellaVik.Tests
                 await SetModeAsync("Full");
                 await WaitForUploadAsync(file, "class NotOpened { }");
                 // .gitignore lists secret.txt; the archive holds contents, never that file.
-                Assert.Empty((await UploadsAsync()).SelectMany(u => u["entries"]).Where(e => (string)e["name"] == "secret.txt"));
+                Assert.Empty((await UploadsAsync()).SelectMany(u => u["entries"]).Where(e => (string)e["name"] == "src/secret.txt"));
             }
             finally
             {
@@ -287,6 +288,59 @@ namespace WellaVik.Tests
             }
         }
 
+        [Fact]
+        public async Task ABatchWhoseFileCannotBeReadFailsAndIsTriedAgain()
+        {
+            await _ide.EnsureSignedInAsync();
+            var processor = new IndexingProcessor();
+            var tasks = _ide.Host.Tasks.Count;
+            try
+            {
+                processor.EnqueueFiles(new[] { Path.Combine(_ide.SolutionFolder, "src", "Gone.cs") });
+                // Shown as failed in the task status center, and tried again 5 seconds later.
+                _ide.WaitUntil(() => _ide.Host.Tasks.Skip(tasks).Count(t => t.Task?.IsFaulted == true) >= 2);
+            }
+            finally
+            {
+                processor.StopProcessing();
+            }
+        }
+
+        [Fact]
+        public async Task AStoppedProcessorStartsAgainForNewFiles()
+        {
+            await _ide.EnsureSignedInAsync();
+            var processor = new IndexingProcessor();
+            try
+            {
+                var first = NewFile("class First { }");
+                processor.EnqueueFiles(new[] { first });
+                await WaitForUploadAsync(first, "class First { }");
+                // Stopped during the 15 second pause.
+                processor.StopProcessing();
+                await Task.Delay(500);
+                var second = NewFile("class Second { }");
+                processor.EnqueueFiles(new[] { second });
+                await WaitForUploadAsync(second, "class Second { }");
+            }
+            finally
+            {
+                processor.StopProcessing();
+            }
+        }
+
+        [Fact]
+        public async Task UploadsFinishingTogetherKeepEveryStoredTime()
+        {
+            await _ide.EnsureSignedInAsync();
+            var files = Enumerable.Range(0, 6).Select(i => NewFile("class Together" + i + " { }")).ToList();
+            var center = (IVsTaskStatusCenterService)_ide.Host.GetService(typeof(SVsTaskStatusCenterService));
+            await Task.WhenAll(files.Select(f => Task.Run(() => new IndexingTask(new[] { f })
+                .ProcessFilesAsync(new TaskProgressData(), center.PreRegister(new TaskHandlerOptions(), new TaskProgressData())))));
+            var stored = await _ide.Host.InvokeAsync(() => ProjectState.Instance.GetIndexedFilesAsync());
+            Assert.All(files, f => Assert.Contains(f.Replace(_ide.SolutionFolder, ""), stored.Keys));
+        }
+
         // ----- helpers -----
 
         private string NewFile(string content, string prefix = "Idx")
@@ -304,9 +358,9 @@ namespace WellaVik.Tests
 
         private async Task<List<JToken>> UploadsAsync() => (await _ide.ReceivedAsync("uploads")).ToList();
 
-        // The archives name entries by file name only (ZipBuilder's CreateEntry(fileInfo.Name)).
-        private static IEnumerable<JToken> Entries(IEnumerable<JToken> uploads, string path) =>
-            uploads.SelectMany(u => u["entries"]).Where(e => (string)e["name"] == Path.GetFileName(path));
+        // The archives name entries by their path under the project folder.
+        private IEnumerable<JToken> Entries(IEnumerable<JToken> uploads, string path) =>
+            uploads.SelectMany(u => u["entries"]).Where(e => (string)e["name"] == path.Substring(_ide.SolutionFolder.Length + 1).Replace('\\', '/'));
 
         private async Task WaitForUploadAsync(string path, string content) =>
             _ide.WaitUntil(async () => Entries(await UploadsAsync(), path).Any(e => ((string)e["content"]).Replace("\r", "") == content), UploadTimeout);
@@ -314,7 +368,8 @@ namespace WellaVik.Tests
     }
 
     /// <summary>
-    /// The archives of a batch: a new one starts once the next file would pass 10 MB.
+    /// The archives of a batch: a new one starts once the next file would pass 10 MB; entries keep
+    /// their path.
     /// </summary>
     public class ZipBuilderTests
     {
@@ -325,21 +380,23 @@ namespace WellaVik.Tests
             Directory.CreateDirectory(folder);
             try
             {
-                var files = new[] { ("a.txt", 6), ("b.txt", 4), ("c.txt", 1) }.Select(f =>
+                var files = new[] { ("a.txt", 6), ("b.txt", 4), ("c.txt", 1), ("sub/c.txt", 0) }.Select(f =>
                 {
                     var path = Path.Combine(folder, f.Item1);
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
                     File.WriteAllBytes(path, Enumerable.Repeat((byte)'x', f.Item2 * 1024 * 1024 + (f.Item1 == "b.txt" ? 1 : 0)).ToArray());
                     return path;
                 }).ToList();
 
-                var zips = ZipBuilder.Build(files).ToList();
+                var zips = ZipBuilder.Build(files, folder).ToList();
 
                 Assert.Equal(2, zips.Count);
                 Assert.Equal(new[] { files[0] }, zips[0].Value);
-                Assert.Equal(new[] { files[1], files[2] }, zips[1].Value);
+                Assert.Equal(new[] { files[1], files[2], files[3] }, zips[1].Value);
                 using (var archive = new ZipArchive(new MemoryStream(zips[1].Key)))
                 {
-                    Assert.Equal(new[] { "b.txt", "c.txt" }, archive.Entries.Select(e => e.Name));
+                    // Files of the same name in different folders keep their paths.
+                    Assert.Equal(new[] { "b.txt", "c.txt", "sub/c.txt" }, archive.Entries.Select(e => e.FullName));
                     Assert.Equal(new FileInfo(files[1]).Length, archive.Entries[0].Length);
                 }
             }
