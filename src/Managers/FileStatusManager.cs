@@ -6,6 +6,7 @@ using Microsoft.VisualStudio.Shell.Interop;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using WellaVik.Helpers;
 
 namespace WellaVik.Managers
 {
@@ -63,7 +64,10 @@ namespace WellaVik.Managers
                         IVsUIObject iconImage = imageService.GetImage(iconMoniker, imageAttributes);
                         if (iconImage != null)
                         {
-                            uiHierarchy.SetProperty(itemId, (int)__VSHPROPID.VSHPROPID_IconIndex, iconImage);
+                            // The icon is set by its moniker; VSHPROPID_IconIndex takes an index
+                            // into the hierarchy's own image list, not an image.
+                            uiHierarchy.SetProperty(itemId, (int)__VSHPROPID8.VSHPROPID_IconMonikerGuid, iconMoniker.Guid);
+                            uiHierarchy.SetProperty(itemId, (int)__VSHPROPID8.VSHPROPID_IconMonikerId, iconMoniker.Id);
                         }
                     }
                 }
@@ -82,9 +86,11 @@ namespace WellaVik.Managers
                 throw new InvalidOperationException("Unable to retrieve the solution.");
             }
 
-            // Resolves the path to a project hierarchy and then to an item id; if either lookup
-            // fails the update does nothing.
-            if (solution.GetProjectOfUniqueName(filePath, out var hierarchy) == VSConstants.S_OK && hierarchy != null &&
+            // Resolves the file to its project, the project's unique name to a hierarchy and then
+            // the path to an item id; if any lookup fails the update does nothing.
+            var projectItem = DTEHelper.GetDTE()?.Solution.FindProjectItem(filePath);
+            if (projectItem != null &&
+                solution.GetProjectOfUniqueName(projectItem.ContainingProject.UniqueName, out var hierarchy) == VSConstants.S_OK && hierarchy != null &&
                 hierarchy.ParseCanonicalName(filePath, out var itemId) == VSConstants.S_OK)
             {
                 UpdateOverlayIconAndTooltip(hierarchy, itemId, status);

@@ -122,15 +122,14 @@ namespace WellaVik.Managers
                 var indexFilesEnabled = await _bridge.FeatureFlags.CanIndexFilesAsync();
                 if (indexFilesEnabled)
                 {
-                    // Started without awaiting, so this method returns before scanning ends and
-                    // any exception in the scan is never observed here.
-                    IndexOpenDocumentsAsync();
+                    // Awaited, so an exception in the scan reaches the caller.
+                    await IndexOpenDocumentsAsync();
                 }
                 var fullIndexEnabled = await _bridge.FeatureFlags.CanFullIndexFilesAsync();
                 // A full index also needs the SolutionFiles instance to exist.
                 if (fullIndexEnabled && SolutionFiles.Instance != null)
                 {
-                    IndexWholeSolutionAsync();
+                    await IndexWholeSolutionAsync();
                 }
             }
             else
@@ -183,15 +182,15 @@ namespace WellaVik.Managers
         public async Task AddFilePathToLanviFenIgnoreAsync(string filePath)
         {
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
-            // An empty path creates the ignore file instead of adding an entry to it; neither call
-            // is awaited.
+            // An empty path creates the ignore file instead of adding an entry to it; both calls
+            // are awaited, so a failed write reaches the caller.
             if (string.IsNullOrEmpty(filePath))
             {
-                _rules.CreateLanviFenIgnoreAsync();
+                await _rules.CreateLanviFenIgnoreAsync();
             }
             else
             {
-                _rules.AddFileToIgnoreAsync(filePath);
+                await _rules.AddFileToIgnoreAsync(filePath);
             }
         }
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using EnvDTE;
+using EnvDTE80;
 using Microsoft.VisualStudio.Shell;
 using System.IO.Compression;
 using System.IO;
@@ -41,7 +42,7 @@ namespace WellaVik.ProjectIndexer
                                  .Replace(".", "\\.")
                                  .Replace("**", "\0")
                                  .Replace("*", "[^/]*")
-                                 .Replace("?", "\\?")
+                                 .Replace("?", "[^/]")
                                  .Replace("\0", ".*");
 
             // The rule stands between path separators (or the ends of the path) and is not
@@ -145,7 +146,7 @@ namespace WellaVik.ProjectIndexer
 
         /// <summary>
         /// Checks run from cheapest to costliest; the size check reads the disk, and a missing file
-        /// makes FileInfo.Length throw.
+        /// is not allowed.
         /// </summary>
         public bool IsFileAllowedToIndex(string filePath)
         {
@@ -176,7 +177,7 @@ namespace WellaVik.ProjectIndexer
 
             // Check if the file is empty
             var fileInfo = new FileInfo(filePath);
-            if (fileInfo.Length <= 0)
+            if (!fileInfo.Exists || fileInfo.Length <= 0)
             {
                 return false;
             }
@@ -247,8 +248,8 @@ namespace WellaVik.ProjectIndexer
         }
 
         /// <summary>
-        /// Creates an empty ignore file and adds it to the solution, but only if it does not exist
-        /// yet; this runs on the UI thread.
+        /// Creates an empty ignore file and adds it to the solution's "Solution Items" folder, but
+        /// only if it does not exist yet; this runs on the UI thread.
         /// </summary>
         public async Task CreateLanviFenIgnoreAsync()
         {
@@ -260,7 +261,11 @@ namespace WellaVik.ProjectIndexer
                 File.WriteAllText(ignoreFilePath, "");
 
                 DTE dte = DTEHelper.GetDTE();
-                dte.Solution.AddFromFile(ignoreFilePath);
+                // Solution.AddFromFile takes project files only; a plain file goes into a
+                // solution folder.
+                var solutionItems = dte.Solution.Projects.Cast<Project>().FirstOrDefault(p => p.Kind == ProjectKinds.vsProjectKindSolutionFolder && p.Name == "Solution Items")
+                    ?? ((Solution2)dte.Solution).AddSolutionFolder("Solution Items");
+                solutionItems.ProjectItems.AddFromFile(ignoreFilePath);
             }
         }
 

@@ -30,7 +30,7 @@ namespace WellaVik.SystemFiles
             var files = new List<string>();
 
             // Solution folders show up as projects whose ProjectItems hold nested projects,
-            // reached through the recursion on sub-items.
+            // reached through each item's SubProject in the recursion on sub-items.
             foreach (EnvDTE.Project p in _dte.Solution.Projects)
             {
                 await GetProjectItemsAsync(p.ProjectItems, files);
@@ -69,9 +69,9 @@ namespace WellaVik.SystemFiles
                         files.Add(pi.get_FileNames(idx));
                 }
 
-                // Recursion covers folders and nested items. A null ProjectItems ends the
-                // recursion at the check above.
-                await GetProjectItemsAsync(pi.ProjectItems, files);
+                // Recursion covers folders, nested items and projects nested in a solution
+                // folder. A null ProjectItems ends the recursion at the check above.
+                await GetProjectItemsAsync(pi.SubProject?.ProjectItems ?? pi.ProjectItems, files);
             }
         } 
         
@@ -101,8 +101,8 @@ namespace WellaVik.SystemFiles
                     }
                 }
 
-                // Recursively process sub-items
-                await GetProjectItemsWithContentsAsync(pi.ProjectItems, fileContents);
+                // Recursively process sub-items and projects nested in a solution folder
+                await GetProjectItemsWithContentsAsync(pi.SubProject?.ProjectItems ?? pi.ProjectItems, fileContents);
             }
         }
     }

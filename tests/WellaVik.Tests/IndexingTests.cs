@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Microsoft.VisualStudio.Imaging;
 using Microsoft.VisualStudio.TaskStatusCenter;
 using WellaVik.Managers;
 using WellaVik.ProjectIndexer;
@@ -339,6 +340,35 @@ namespace WellaVik.Tests
                 .ProcessFilesAsync(new TaskProgressData(), center.PreRegister(new TaskHandlerOptions(), new TaskProgressData())))));
             var stored = await _ide.Host.InvokeAsync(() => ProjectState.Instance.GetIndexedFilesAsync());
             Assert.All(files, f => Assert.Contains(f.Replace(_ide.SolutionFolder, ""), stored.Keys));
+        }
+
+        [Fact]
+        public async Task TheFilesOfAProjectInASolutionFolderAreListed()
+        {
+            var lib = Path.Combine(_ide.SolutionFolder, "Lib");
+            var util = Path.Combine(lib, "Util.cs");
+            Directory.CreateDirectory(lib);
+            File.WriteAllText(Path.Combine(lib, "Lib.csproj"), "<Project Sdk=\"Microsoft.NET.Sdk\" />");
+            File.WriteAllText(util, "class Util { }");
+            var folder = _ide.Host.Invoke(() => ((EnvDTE80.Solution2)_ide.Host.DTE.Solution).AddSolutionFolder("Libraries"));
+            try
+            {
+                _ide.Host.Invoke(() => ((EnvDTE80.SolutionFolder)folder.Object).AddFromFile(Path.Combine(lib, "Lib.csproj")));
+                Assert.Contains(util, await _ide.Host.InvokeAsync(() => SolutionFiles.Instance.GetProjectFilesAsync()));
+            }
+            finally
+            {
+                _ide.Host.Run(() => _ide.Host.DTE.Solution.Remove(folder));
+                Directory.Delete(lib, true);
+            }
+        }
+
+        [Fact]
+        public void AFileStatusShowsItsIconInTheSolutionTree()
+        {
+            var file = Path.Combine(_ide.SolutionFolder, "src", "Calculator.cs");
+            _ide.Host.Run(() => FileStatusManager.UpdateFileStatus(file, IndexingStatus.Indexed));
+            Assert.Equal(KnownMonikers.StatusOKNew.Id, _ide.Host.FileIcons[file]);
         }
 
         // ----- helpers -----

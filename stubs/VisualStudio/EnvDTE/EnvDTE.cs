@@ -73,6 +73,7 @@ namespace EnvDTE
     public interface ProjectItems : IEnumerable
     {
         int Count { get; }
+        ProjectItem AddFromFile(string FileName);
     }
 
     public interface ProjectItem
@@ -82,6 +83,7 @@ namespace EnvDTE
         string get_FileNames(short index);
         ProjectItems ProjectItems { get; }
         Project ContainingProject { get; }
+        Project SubProject { get; }
     }
 
     public interface Projects : IEnumerable
@@ -93,6 +95,9 @@ namespace EnvDTE
     {
         string Name { get; set; }
         string FullName { get; }
+        string UniqueName { get; }
+        string Kind { get; }
+        object Object { get; }
         ProjectItems ProjectItems { get; }
     }
 
@@ -101,6 +106,8 @@ namespace EnvDTE
         string FullName { get; }
         Projects Projects { get; }
         Project AddFromFile(string FileName, bool Exclusive = false);
+        ProjectItem FindProjectItem(string FileName);
+        void Remove(Project proj);
     }
 
     public interface Solution : _Solution
@@ -141,5 +148,20 @@ namespace EnvDTE80
 
     public interface DTE2 : _DTE
     {
+    }
+
+    public interface Solution2 : Solution
+    {
+        Project AddSolutionFolder(string Name);
+    }
+
+    public interface SolutionFolder
+    {
+        Project AddFromFile(string FileName);
+    }
+
+    public abstract class ProjectKinds
+    {
+        public const string vsProjectKindSolutionFolder = "{66A26720-8FB5-11D2-AA7E-00C04F688DDE}";
     }
 }

@@ -64,6 +64,12 @@ namespace Microsoft.VisualStudio.Shell.Interop
         VSHPROPID_IconIndex = -2005
     }
 
+    public enum __VSHPROPID8
+    {
+        VSHPROPID_IconMonikerGuid = -2160,
+        VSHPROPID_IconMonikerId = -2161
+    }
+
     public enum OLEMSGICON
     {
         OLEMSGICON_NOICON = 0,

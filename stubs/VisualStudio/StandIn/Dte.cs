@@ -12,14 +12,13 @@ using Microsoft.VisualStudio.Shell;
 
 namespace Microsoft.VisualStudio.StandIn
 {
-    internal sealed class Dte : DTE, DTE2, Events, DocumentEvents, TextEditorEvents, Solution, Window, StatusBar
+    internal sealed class Dte : DTE, DTE2, Events, DocumentEvents, TextEditorEvents, Solution2, Window, StatusBar
     {
         private static readonly string[] SkippedFolders = { "bin", "obj", "node_modules" };
 
         private readonly VisualStudioHost _host;
         private readonly List<ProjectNode> _projects = new List<ProjectNode>();
         private readonly List<OpenDocument> _documents = new List<OpenDocument>();
-        private ProjectNode _solutionItems;
         private string _statusText = "";
 
         public Dte(VisualStudioHost host)
@@ -43,7 +42,6 @@ namespace Microsoft.VisualStudio.StandIn
             var sln = Directory.GetFiles(Folder, "*.sln").OrderBy(f => f).FirstOrDefault();
             FullName = sln ?? Path.Combine(Folder, Path.GetFileName(Folder) + ".sln");
             _projects.Clear();
-            _solutionItems = null;
             _projects.AddRange(FindProjectFiles(Folder).Select(file => new ProjectNode(file, Path.GetFileNameWithoutExtension(file))));
         }
 
@@ -87,24 +85,44 @@ namespace Microsoft.VisualStudio.StandIn
         public Projects Projects => new ItemList(_projects);
 
         /// <summary>
-        /// Adds a file to the solution's "Solution Items" folder, which is listed as a project.
+        /// Adds a project to the solution from its project file; as in Visual Studio, any other
+        /// file is refused.
         /// </summary>
         public Project AddFromFile(string FileName, bool Exclusive = false)
         {
             ThreadHelper.ThrowIfNotOnUIThread();
-            if (!File.Exists(FileName))
-            {
-                throw new FileNotFoundException("The file does not exist.", FileName);
-            }
-            if (_solutionItems == null)
-            {
-                _solutionItems = new ProjectNode(null, "Solution Items");
-                _projects.Add(_solutionItems);
-            }
-            _solutionItems.AddedFiles.Add(Path.GetFullPath(FileName));
+            var project = ProjectNode.FromFile(FileName);
+            _projects.Add(project);
             Console.WriteLine($"[Visual Studio] added to the solution: {FileName}");
-            return _solutionItems;
+            return project;
         }
+
+        /// <summary>
+        /// Adds a solution folder, listed as a project; Visual Studio refuses a second folder of
+        /// the same name.
+        /// </summary>
+        public Project AddSolutionFolder(string Name)
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            if (_projects.Any(p => p.Kind == ProjectKinds.vsProjectKindSolutionFolder && p.Name == Name))
+            {
+                throw new ArgumentException($"A solution folder named {Name} already exists.");
+            }
+            var folder = new ProjectNode(null, Name);
+            _projects.Add(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// The item of a file in a project with a folder, or null.
+        /// </summary>
+        public ProjectItem FindProjectItem(string FileName)
+        {
+            var item = ItemOf(Path.GetFullPath(FileName));
+            return ((ProjectNode)item.ContainingProject).Directory != null && File.Exists(FileName) ? item : null;
+        }
+
+        public void Remove(Project proj) => _projects.Remove((ProjectNode)proj);
 
         // ----- DTE -----
 
@@ -216,10 +234,11 @@ namespace Microsoft.VisualStudio.StandIn
 
     /// <summary>
     /// A project: its file and folder, and the files and folders under that folder, read from
-    /// disk each time they are listed. Projects without a folder list only the files added to
-    /// them.
+    /// disk each time they are listed. Projects without a folder are solution folders: they list
+    /// only the files added to them and the projects nested in them, each as an item whose
+    /// SubProject is that project.
     /// </summary>
-    internal sealed class ProjectNode : Project
+    internal sealed class ProjectNode : Project, SolutionFolder
     {
         public ProjectNode(string file, string name)
         {
@@ -228,14 +247,47 @@ namespace Microsoft.VisualStudio.StandIn
             Directory = file == null ? null : Path.GetDirectoryName(file);
         }
 
+        public static ProjectNode FromFile(string file)
+        {
+            if (!File.Exists(file))
+            {
+                throw new FileNotFoundException("The file does not exist.", file);
+            }
+            if (!Path.GetExtension(file).EndsWith("proj", StringComparison.OrdinalIgnoreCase))
+            {
+                throw new System.Runtime.InteropServices.COMException($"The project file '{file}' cannot be opened. The project type is not supported by this installation.");
+            }
+            return new ProjectNode(Path.GetFullPath(file), Path.GetFileNameWithoutExtension(file));
+        }
+
         public string Name { get; set; }
         public string FullName { get; }
         public string Directory { get; }
         public List<string> AddedFiles { get; } = new List<string>();
+        public List<ProjectNode> NestedProjects { get; } = new List<ProjectNode>();
+
+        /// <summary>
+        /// The project file's path (Visual Studio gives it relative to the solution folder;
+        /// GetProjectOfUniqueName takes both), or a solution folder's name.
+        /// </summary>
+        public string UniqueName => Directory == null ? Name : FullName;
+        public string Kind => Directory == null ? ProjectKinds.vsProjectKindSolutionFolder : "{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}";
+        public object Object => Directory == null ? this : null;
 
         public ProjectItems ProjectItems => new ItemList(Directory == null
-            ? AddedFiles.Select(f => new ProjectItemNode(this, f))
-            : ProjectItemNode.Children(this, Directory).Concat(AddedFiles.Select(f => new ProjectItemNode(this, f))));
+            ? AddedFiles.Select(f => new ProjectItemNode(this, f)).Concat(NestedProjects.Select(p => new ProjectItemNode(this, p.FullName, p)))
+            : ProjectItemNode.Children(this, Directory).Concat(AddedFiles.Select(f => new ProjectItemNode(this, f))), this);
+
+        /// <summary>
+        /// Adds a project to this solution folder from its project file.
+        /// </summary>
+        public Project AddFromFile(string FileName)
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            var project = FromFile(FileName);
+            NestedProjects.Add(project);
+            return project;
+        }
     }
 
     /// <summary>
@@ -246,12 +298,13 @@ namespace Microsoft.VisualStudio.StandIn
         private readonly string _path;
         private readonly bool _isFolder;
 
-        public ProjectItemNode(Project project, string path)
+        public ProjectItemNode(Project project, string path, Project subProject = null)
         {
             ContainingProject = project;
+            SubProject = subProject;
             _path = path;
             _isFolder = System.IO.Directory.Exists(path);
-            Name = Path.GetFileName(path);
+            Name = subProject?.Name ?? Path.GetFileName(path);
         }
 
         public static IEnumerable<ProjectItemNode> Children(ProjectNode project, string folder)
@@ -266,6 +319,7 @@ namespace Microsoft.VisualStudio.StandIn
         public string Name { get; set; }
         public short FileCount => 1;
         public Project ContainingProject { get; }
+        public Project SubProject { get; }
 
         public string get_FileNames(short index)
         {
@@ -282,15 +336,30 @@ namespace Microsoft.VisualStudio.StandIn
     }
 
     /// <summary>
-    /// A collection of the automation model; Item counts from 1 or takes a name.
+    /// A collection of the automation model; Item counts from 1 or takes a name. A project's items
+    /// take a file added to the project.
     /// </summary>
     internal sealed class ItemList : Documents, Projects, ProjectItems
     {
         private readonly List<object> _items;
+        private readonly ProjectNode _project;
 
-        public ItemList(IEnumerable items)
+        public ItemList(IEnumerable items, ProjectNode project = null)
         {
             _items = items.Cast<object>().ToList();
+            _project = project;
+        }
+
+        public ProjectItem AddFromFile(string FileName)
+        {
+            ThreadHelper.ThrowIfNotOnUIThread();
+            if (_project == null || !File.Exists(FileName))
+            {
+                throw new InvalidOperationException($"{FileName} cannot be added here.");
+            }
+            _project.AddedFiles.Add(Path.GetFullPath(FileName));
+            Console.WriteLine($"[Visual Studio] added to {_project.Name}: {FileName}");
+            return new ProjectItemNode(_project, Path.GetFullPath(FileName));
         }
 
         public int Count => _items.Count;

@@ -171,7 +171,8 @@ namespace Microsoft.VisualStudio.StandIn
 
     /// <summary>
     /// A project in the hierarchy API: item ids are given to file paths as they are parsed, and
-    /// the icon set on an item is recorded by the host.
+    /// the icon set on an item by its moniker id is recorded by the host. VSHPROPID_IconIndex
+    /// takes an index into the project's own image list and changes nothing here.
     /// </summary>
     internal sealed class ProjectHierarchy : IVsUIHierarchy
     {
@@ -207,9 +208,9 @@ namespace Microsoft.VisualStudio.StandIn
             {
                 return VSConstants.E_INVALIDARG;
             }
-            if (propid == (int)__VSHPROPID.VSHPROPID_IconIndex && var is ImageObject image)
+            if (propid == (int)__VSHPROPID8.VSHPROPID_IconMonikerId && var is int imageId)
             {
-                _host.RecordFileIcon(_items[(int)itemid - 1], image.Moniker.Id);
+                _host.RecordFileIcon(_items[(int)itemid - 1], imageId);
             }
             return VSConstants.S_OK;
         }
