@@ -167,9 +167,8 @@ namespace WellaVik
 
         public async Task setProjectIndexingMode(string newMode)
         {
-            // The task returned by the manager is not awaited, so this returns before the mode is
-            // set. An unparsable mode passes null.
-            ProjectIndexingManager.Instance.SetProjectIndexingModeAsync(EnumUtils.ParseFromString<ProjectIndexingMode>(newMode));
+            // Awaited, so the page sees the manager's failures. An unparsable mode passes null.
+            await ProjectIndexingManager.Instance.SetProjectIndexingModeAsync(EnumUtils.ParseFromString<ProjectIndexingMode>(newMode));
         }
 
         public async Task<string> getWorkspaces()

@@ -127,8 +127,8 @@ namespace WellaVik.Helpers
             var activeDocument = _dte.ActiveDocument;
             if (activeDocument != null)
             {
-                // Throws if the active document has no ProjectItem.
-                return activeDocument.ProjectItem.ContainingProject;
+                // A loose file has no ProjectItem, and then there is no project.
+                return activeDocument.ProjectItem?.ContainingProject;
             }
 
             return null;
