@@ -146,7 +146,7 @@ namespace WellaVik.Controllers
             var viewState = await GetStateAsync();
 
             string? activeChatId = viewState.ActiveChatId;
-            var chatWorkspace = viewState.Chats.FirstOrDefault(chat => chat.ConversationId == activeChatId);
+            var chatWorkspace = viewState.Chats?.FirstOrDefault(chat => chat.ConversationId == activeChatId);
 
             return chatWorkspace;
         }
@@ -165,10 +165,10 @@ namespace WellaVik.Controllers
             // history. The write below then finds no matching chat and stores nothing.
             var chat = chatWorkspace?.Chat ?? new List<ChatEntry>();
             var lastEntry = chat.Any() ? chat.Last() : null;
-            // If the new content starts with the trimmed last entry, the message counts as already
+            // If the trimmed content equals the trimmed last entry, the message counts as already
             // present: the chat is only marked busy and returned without adding an entry. For
-            // example, last entry "Hello " and content "Hello there" match.
-            if (lastEntry != null && content.StartsWith(((string)lastEntry.Content).Trim()))
+            // example, last entry "Hello " and content "Hello" match; "Hello there" does not.
+            if (lastEntry != null && content.Trim() == lastEntry.Content?.Trim())
             {
                 await SetActiveChatWorkspaceAsync(new ChatWorkspace { Loading = true });
                 return chat;

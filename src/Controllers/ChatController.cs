@@ -161,13 +161,13 @@ namespace WellaVik.Controllers
         }
 
         /// <summary>
-        /// Only the Chats list is written back. A conversation id that matches no chat leaves state
-        /// unchanged.
+        /// Only the Chats list is written back. A conversation id that matches no chat, or no chat
+        /// list, leaves state unchanged.
         /// </summary>
         private async Task SetChatLoadingAsync(string conversationId, bool loading)
         {
             ViewState state = await _bridge.GetStateAsync();
-            int index = state.Chats.FindIndex(chat => chat.ConversationId == conversationId);
+            int index = state.Chats?.FindIndex(chat => chat.ConversationId == conversationId) ?? -1;
             if (index >= 0)
             {
                 state.Chats[index].Loading = loading;
@@ -276,9 +276,10 @@ namespace WellaVik.Controllers
                             // A null Completed flag counts as not finished.
                             if (message.Completed ?? false)
                             {
-                                // Once the final chunk arrives the entry is removed, which frees
-                                // the conversation for a new stream.
+                                // Once the final chunk arrives the entry is removed and the
+                                // spinner cleared, which frees the conversation for a new stream.
                                 _cancellationTokens.Remove(state.ActiveChatId);
+                                _ = SetChatLoadingAsync(state.ActiveChatId, false);
                             }
                         };
 
@@ -293,7 +294,11 @@ namespace WellaVik.Controllers
                 catch (Exception ex)
                 {
                     // On failure the spinner is cleared and the error is reported. The
-                    // cancellation entry, if it was added, is not removed here.
+                    // cancellation entry this stream added is removed, so the chat takes new sends.
+                    if (_cancellationTokens.FirstOrDefault((ct) => ct.Key == state.ActiveChatId).Value?.StreamId == streamId)
+                    {
+                        _cancellationTokens.Remove(state.ActiveChatId);
+                    }
                     await SetChatLoadingAsync(state.ActiveChatId, false);
 
                     await _bridge.SendTelemetryErrorAsync(

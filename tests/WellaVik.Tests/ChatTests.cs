@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
+using WellaVik.Clients;
 using WellaVik.Commands.Chat;
 using WellaVik.Controllers;
 using WellaVik.Enums;
@@ -171,6 +172,30 @@ namespace WellaVik.Tests
         }
 
         [Fact]
+        public async Task AFailedStreamLeavesTheChatFreeForTheNextPrompt()
+        {
+            var chatId = await NewChatAsync();
+            await _ide.EvalAsync("window.telemetryEvents.length = 0");
+            OpenTempDocument("\n");
+            _ide.Host.Select(1, 1, 1, 1);
+            // The AI API is out of reach (nothing listens on port 9), as in a network failure.
+            _ide.Host.SetOptions<LanviFenAIGeneral>(o => o.CodebuddyUrl = "http://127.0.0.1:9/api");
+            _ide.Host.Run(() => CodeBuddyClient.Initialize(_ide.Controller));
+            try
+            {
+                await SendFromPageAsync("Are you there?");
+                _ide.WaitUntil(async () => (await TelemetryAsync("failed_send_chat")).Length == 1 && !(bool)(await ChatAsync(chatId))["loading"]);
+            }
+            finally
+            {
+                _ide.Host.SetOptions<LanviFenAIGeneral>(_ide.PointAtServices);
+                _ide.Host.Run(() => CodeBuddyClient.Initialize(_ide.Controller));
+            }
+            await SendFromPageAsync("Again");
+            Assert.Contains("You asked: Again", (string)(await AnswerAsync(chatId))["content"]);
+        }
+
+        [Fact]
         public async Task SetWorkspaceListsItsStacksAndPickingOneSetsTheStack()
         {
             var chatId = await NewChatAsync();
@@ -304,16 +329,17 @@ namespace WellaVik.Tests
             var controller = _ide.Controller;
             await _ide.EvalAsync($"viewState.set({{ chats: viewState.get().chats.map(c => c.conversationId === '{chatId}' ? Object.assign(c, {{ chat: [{{ id: 'u1', type: 'md', agent: 'user', content: 'Explain this ' }}] }}) : c) }})");
 
-            // Content that starts with the last entry counts as already there: the chat only turns busy.
-            var same = await _ide.Host.InvokeAsync(() => controller.SendUserChatMessageAsync("Explain this code"));
+            // Content equal to the last entry, but for spaces, counts as already there: the chat only turns busy.
+            var same = await _ide.Host.InvokeAsync(() => controller.SendUserChatMessageAsync("Explain this"));
             Assert.Single(same);
             Assert.True((bool)(await ChatAsync(chatId))["loading"]);
 
             var busy = await Assert.ThrowsAsync<Exception>(() => _ide.Host.InvokeAsync(() => controller.SendUserChatMessageAsync("Something else")));
             Assert.Equal("The chat is currently busy. Please, try again later.", busy.Message);
 
-            var sent = await _ide.Host.InvokeAsync(() => controller.SendUserChatMessageAsync("Something else", ignoreLoading: true));
-            Assert.Equal(new[] { "Explain this ", "Something else" }, (await ChatAsync(chatId))["chat"].Select(e => (string)e["content"]));
+            // Content that only starts with the last entry is a new message.
+            var sent = await _ide.Host.InvokeAsync(() => controller.SendUserChatMessageAsync("Explain this code", ignoreLoading: true));
+            Assert.Equal(new[] { "Explain this ", "Explain this code" }, (await ChatAsync(chatId))["chat"].Select(e => (string)e["content"]));
             Assert.Equal(2, sent.Count);
             await _ide.Host.InvokeAsync(() => controller.SetActiveChatWorkspaceAsync(new ChatWorkspace { Loading = false }));
             Assert.False((bool)(await ChatAsync(chatId))["loading"]);
@@ -334,6 +360,19 @@ namespace WellaVik.Tests
             Assert.Empty((await ChatAsync(active))["chat"]);
             await _ide.Host.InvokeAsync(() => controller.SetActiveChatWorkspaceAsync(new ChatWorkspace { Loading = false, Chat = new List<ChatEntry> { entry } }));
             Assert.Equal(entry.Id, (string)(await ChatAsync(active))["chat"].Single()["id"]);
+        }
+
+        [Fact]
+        public async Task AUserMessageWithNoChatListYetStartsAHistoryAndStoresNothing()
+        {
+            State.ViewState written = null;
+            var controller = new BridgeController(s => Task.FromResult(written = s), () => Task.FromResult(new State.ViewState { ActiveChatId = "c1" }),
+                null, null, null, null, null, null, null);
+
+            var chat = await controller.SendUserChatMessageAsync("Hello");
+
+            Assert.Equal("Hello", chat.Single().Content);
+            Assert.Null(written);
         }
     }
 
