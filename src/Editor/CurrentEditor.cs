@@ -182,7 +182,7 @@ namespace WellaVik.Editor
             userData.GetData(ref guid, out object textViewHost);
 
             var viewHost = (IWpfTextViewHost)textViewHost;
-            var ssEdit = viewHost.TextView.TextBuffer.CreateEdit();
+            using var ssEdit = viewHost.TextView.TextBuffer.CreateEdit();
 
 
             // Offset = start of the line plus the column. For example, a line starting at position
@@ -190,11 +190,13 @@ namespace WellaVik.Editor
             int start = viewHost.TextView.TextSnapshot.GetLineFromLineNumber(oStartLine).Start.Position + oStartIndex;
             int end = viewHost.TextView.TextSnapshot.GetLineFromLineNumber(oEndLine).Start.Position + oEndIndex;
 
-            // With an empty selection start equals end, so the new code is inserted at the caret
-            // instead of replacing text.
-            ssEdit.Replace(start, end - start, newCode);
+            // The anchor may lie after the end point (a selection made upwards), so the span runs
+            // from the smaller offset. With an empty selection start equals end, so the new code is
+            // inserted at the caret instead of replacing text.
+            ssEdit.Replace(Math.Min(start, end), Math.Abs(end - start), newCode);
             // The edit changes the buffer only when Apply is called; an edit that is never applied
-            // leaves the buffer untouched.
+            // leaves the buffer untouched, and disposing it on any exit frees the buffer for later
+            // edits.
             ssEdit.Apply();
         }
 

@@ -117,6 +117,23 @@ namespace WellaVik.Tests
         }
 
         [Fact]
+        public async Task AReplacingCommandReplacesASelectionMadeUpwards()
+        {
+            await _ide.EnsureSignedInAsync();
+            var original = OpenCalculator(5, 8);
+            // From the end of line 8 up to the start of line 5: the anchor lies after the caret.
+            _ide.Host.Select(8, 10, 5, 1);
+
+            await _ide.Host.InvokeAsync(() => QuickCommandsManager.Instance.StartRunCommandAsync("add-license-header", "Add license header", ""));
+
+            var text = _ide.Host.GetDocumentText();
+            Assert.Contains("// Add the header \"License: MIT (", text);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(text, "return a \\+ b;").Cast<object>());
+            Assert.EndsWith(original.Substring(original.IndexOf("        public int Divide")), text);
+            _ide.Host.Close();
+        }
+
+        [Fact]
         public async Task ACommandNeedingSelectedCodeRunsNothingWithoutASelection()
         {
             await _ide.EnsureSignedInAsync();
