@@ -14,7 +14,7 @@ namespace WellaVik.State
         }
 
         /// <summary>
-        /// Reading before a value is written throws, because decryption is given a null string.
+        /// Reading before a value is written gives false.
         /// </summary>
         public bool IsAccountMigrated
         {

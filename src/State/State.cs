@@ -148,6 +148,11 @@ namespace WellaVik.State
             if (decrypt)
             {
                 string value = GetValue<string>(collectionName, key);
+                // A missing key reads as default, as the plain reads do.
+                if (value == null)
+                {
+                    return default;
+                }
                 string decryptedValue = DecryptValue(value);
                 return ParseStringValueToType<T>(decryptedValue);
             }

@@ -304,6 +304,15 @@ namespace WellaVik.Tests
             _ide.Host.Run(() => SecretState.Instance.Session = session);
             Assert.Equal(empty ? "null" : JsonUtils.Serialize(session), JsonUtils.Serialize(read));
         }
+
+        [Fact]
+        public void EncryptedValuesNeverStoredReadAsDefaults()
+        {
+            // A settings collection with nothing in it yet, as on the first run before a sign-in.
+            var state = _ide.Host.Invoke(() => new SecretState("WellaVik.Tests." + Guid.NewGuid().ToString("N")));
+            Assert.Null(_ide.Host.Invoke(() => state.Session));
+            Assert.False(_ide.Host.Invoke(() => state.IsAccountMigrated));
+        }
     }
 
     /// <summary>Session's rules on its own times and claims.</summary>
