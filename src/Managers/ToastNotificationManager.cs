@@ -95,9 +95,9 @@ namespace WellaVik.Managers
                         ShowInTaskbar = false,
                     };
 
-                    // Uses the owner window's width but not its Left, so the position is only
-                    // right when the IDE window sits at the left edge of the screen.
-                    window.Left = vsWindow.Width - (window.Width + 20);
+                    // Placed from the owner window's Left and width, so the toast sits at the IDE
+                    // window's right edge wherever that window is.
+                    window.Left = vsWindow.Left + vsWindow.Width - (window.Width + 20);
                     window.Top = vsWindow.Top + GetNewToastTopPosition();
 
                     // Show the toast window
@@ -106,8 +106,8 @@ namespace WellaVik.Managers
                     // own height.
                     _toastsBeingShown.Add(id, toast);
 
-                    // Automatically close the toast after 8 seconds
-                    Task.Delay(8000, toastCancellationTokenSource.Token).ContinueWith(t =>
+                    // Automatically close the toast after the requested duration
+                    Task.Delay(durationInSeconds * 1000, toastCancellationTokenSource.Token).ContinueWith(t =>
                     {
                         if (!t.IsCanceled)
                         {
