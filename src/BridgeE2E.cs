@@ -85,30 +85,31 @@ namespace WellaVik
         }
 
         /// <summary>
-        /// The knowledgeSources argument is not read; an empty list is always passed on.
+        /// knowledgeSources is the JSON list of the answer's knowledge sources; without it an empty
+        /// list is passed on.
         /// </summary>
         public async Task insertCodeIntoCurrentFile(string code, string language, string knowledgeSources = null, int timesClicked = 1, string? messageId = null)
         {
-            var kSources = new List<KnowledgeSource>();
+            var kSources = knowledgeSources != null ? JsonUtils.Deserialize<List<KnowledgeSource>>(knowledgeSources) : new List<KnowledgeSource>();
             await CodeInsertionHandler.Instance.InsertCodeIntoCurrentFileAsync(code, language, kSources, timesClicked, messageId);
         }
 
         public async Task insertCodeIntoNewFile(string code, string language, string knowledgeSources = null, int timesClicked = 1, string? messageId = null)
         {
-            var kSources = new List<KnowledgeSource>();
+            var kSources = knowledgeSources != null ? JsonUtils.Deserialize<List<KnowledgeSource>>(knowledgeSources) : new List<KnowledgeSource>();
             await CodeInsertionHandler.Instance.InsertCodeIntoNewFileAsync(code, language, kSources, timesClicked, messageId);
         }
 
         public async Task copyCodeToClipboard(string code, string language, string knowledgeSources = null, int timesClicked = 1, string? messageId = null)
         {
-            var kSources = new List<KnowledgeSource>();
+            var kSources = knowledgeSources != null ? JsonUtils.Deserialize<List<KnowledgeSource>>(knowledgeSources) : new List<KnowledgeSource>();
             // Only the first click counts as a first copy for the handler.
             await CopyHandler.CopyAsync(code, language, kSources, timesClicked == 1, messageId);
         }
 
         public async Task copyAnswerToClipboard(string code, string language, string knowledgeSources = null, int timesClicked = 1, string? messageId = null)
         {
-            var ks = new List<KnowledgeSource>();
+            var ks = knowledgeSources != null ? JsonUtils.Deserialize<List<KnowledgeSource>>(knowledgeSources) : new List<KnowledgeSource>();
             await CopyHandler.CopyAsync(code, language, ks, timesClicked == 1, messageId);
             if (timesClicked == 1)
             {

@@ -25,10 +25,9 @@ namespace WellaVik.Managers
 
         private async Task CreateAnalyticsEventAsync(string slug, long startTime, string errorMessage, QuickCommandTypeRequest type, string code, string language, int statusExecution)
         {
-            // Stopwatch.GetTimestamp counts Stopwatch ticks, so dividing by
-            // TimeSpan.TicksPerMillisecond gives milliseconds only where Stopwatch.Frequency is
-            // 10,000,000; rounding up reports any started millisecond, e.g. 0.2 ms becomes 1.
-            int durationExecution = (int)Math.Ceiling((Stopwatch.GetTimestamp() - startTime) / (double)TimeSpan.TicksPerMillisecond);
+            // Stopwatch.GetTimestamp counts Stopwatch ticks, Stopwatch.Frequency of them a second;
+            // rounding up reports any started millisecond, e.g. 0.2 ms becomes 1.
+            int durationExecution = (int)Math.Ceiling((Stopwatch.GetTimestamp() - startTime) * 1000.0 / Stopwatch.Frequency);
 
             QuickCommandAnalyticsEvent evt = new QuickCommandAnalyticsEvent
             {

@@ -69,7 +69,7 @@ namespace WellaVik.Managers
 
             { "TextField.background", EnvironmentColors.ToolWindowBackgroundBrushKey },
             { "TextField.foreground", EnvironmentColors.ToolWindowTextBrushKey },
-            { "TextField.disabledBackground", EnvironmentColors.ComboBoxDisabledGlyphBrushKey },
+            { "TextField.disabledBackground", EnvironmentColors.ComboBoxDisabledBackgroundBrushKey },
 
             { "CheckBox.background", EnvironmentColors.ToolWindowBackgroundBrushKey },
             { "CheckBox.disabledText", EnvironmentColors.ComboBoxDisabledTextBrushKey },
@@ -336,7 +336,7 @@ namespace WellaVik.Managers
             var bgColor = ColorUtils.Hex( Editor.CurrentEditor.GetThemedColor(EnvironmentColors.ToolWindowBackgroundBrushKey, System.Drawing.Color.Transparent));
             var fgColor = ColorUtils.Hex( Editor.CurrentEditor.GetThemedColor(EnvironmentColors.ToolWindowTextBrushKey, System.Drawing.Color.Transparent));
             var result =
-                $"?parentPlatform=visualstudio&themeKind={themeKind}&bg={bgColor}&fg={fgColor}";
+                $"?parentPlatform=visualstudio&themeKind={themeKind}&bg={Uri.EscapeDataString(bgColor)}&fg={Uri.EscapeDataString(fgColor)}";
             return result;
         }
     }

@@ -5,6 +5,7 @@ using Microsoft.Web.WebView2.Core;
 using System.IO;
 using System.Windows;
 using System.Reflection;
+using WellaVik.Enums;
 using WellaVik.Managers;
 
 namespace WellaVik.ToolWindows
@@ -25,7 +26,7 @@ namespace WellaVik.ToolWindows
         {
             this.InitializeComponent();
             // This call is not awaited, so construction finishes before WebView2 is ready. Any
-            // exception is swallowed by the method's own catch.
+            // exception is reported as a toast by the method's own catch.
             InitializeWebViewAsync();
         }
 
@@ -79,6 +80,7 @@ namespace WellaVik.ToolWindows
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                await ToastNotificationManager.Instance.ShowNotificationAsync("LanviFen AI - Error", e.Message, ToastLevel.Error);
             }
         }
     }

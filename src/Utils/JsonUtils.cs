@@ -21,10 +21,9 @@ namespace WellaVik.Utils
                         ? Activator.CreateInstance(property.PropertyType)
                         : null;
 
-                    // The first clause lets any non-null value of a value-type property pass, so
-                    // value-type defaults are still written. Effectively only null reference-type
-                    // values are skipped.
-                    return (value != null && defaultValue != null) || !Equals(value, defaultValue);
+                    // A value equal to its type's default (null, 0, false) counts as unset and is
+                    // skipped.
+                    return !Equals(value, defaultValue);
                 };
 
             return properties;

@@ -35,7 +35,7 @@ namespace WellaVik.Commands.Chat
                     try
                     {
                         // After a workspace change, lists its stacks so the user can pick one;
-                        // none means setup is done.
+                        // none means setup is done, and a failed listing is told to the user.
                         var stacks = await CodeBuddyClient.Instance.ListStacksAsync(value);
                         return stacks.Count == 0
                             ? Message.AllSet
@@ -44,7 +44,7 @@ namespace WellaVik.Commands.Chat
                     catch (System.Exception e)
                     {
                         System.Console.WriteLine(e);
-                        return Message.AllSet;
+                        return ChatEntry.CreateTextEntry("The workspace is set, but its stacks could not be listed: " + e.Message);
                     }
                 case "stack":
                     await ProjectState.Instance.SetStackIdAsync(value);
