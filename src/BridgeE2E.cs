@@ -190,8 +190,8 @@ namespace WellaVik
             // An unknown visibility falls back to Account; the same rule holds for knowledge
             // sources and agents.
             var type = EnumUtils.ParseFromString<VisibilityType>(visibility) ?? VisibilityType.Account;
-            var listProjects = await CodeBuddyClient.Instance.ListAIStacksAsync(type);
-            return JsonUtils.Serialize(listProjects);
+            var stacks = await CodeBuddyClient.Instance.ListAIStacksAsync(type);
+            return JsonUtils.Serialize(stacks);
         }
 
         public async Task<string> getKnowledgeSources(string visibility)

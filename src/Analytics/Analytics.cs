@@ -23,7 +23,7 @@ namespace WellaVik.Analytics
         /// <summary>
         /// Sends only sizes and counts of the code, not the code itself.
         /// </summary>
-        public static async Task RegisterEventAsync(AnalyticsEventType eventType, string code, List<KnowledgeSource> knowledgeSources, string language, string ordinaryMessageId, QuickCommandAnalyticsEvent quickCommand = null)
+        public static async Task RegisterEventAsync(AnalyticsEventType eventType, string code, List<KnowledgeSource> knowledgeSources, string language, string messageId, QuickCommandAnalyticsEvent quickCommand = null)
         {
             var data = new Dictionary<string, object>
             {
@@ -31,7 +31,7 @@ namespace WellaVik.Analytics
                 { "lines", StringUtils.GetLinesAmountFromText(code ?? "") },
                 { "language", language },
                 { "knowledgeSources", (knowledgeSources ?? new List<KnowledgeSource>()).Select(k => k.Slug).ToList() },
-                { "messageId", ordinaryMessageId }
+                { "messageId", messageId }
             };
             if (quickCommand != null)
             {

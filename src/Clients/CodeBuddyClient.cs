@@ -44,7 +44,7 @@ namespace WellaVik.Clients
         {
             try
             {
-                await SessionManager.Instance.GetCurrentSesionAsync();
+                await SessionManager.Instance.GetCurrentSessionAsync();
 
             }
             catch (Exception e)
@@ -372,11 +372,11 @@ namespace WellaVik.Clients
                     {
                         await Console.Error.WriteLineAsync(e.StackTrace);
 
-                        long steprExecution = Stopwatch.GetTimestamp();
+                        long stopStepExecution = Stopwatch.GetTimestamp();
                         await Analytics.Analytics.RegisterEventAsync(AnalyticsEventType.CustomQuickCommandExecution, input.Code, [], input.Language, null, new QuickCommandAnalyticsEvent
                         {
                             Type = quickCommand.Type,
-                            DurationExecution = (int)Math.Ceiling(((steprExecution - startExecution) / (double)Stopwatch.Frequency) * 1000),
+                            DurationExecution = (int)Math.Ceiling(((stopStepExecution - startExecution) / (double)Stopwatch.Frequency) * 1000),
                             StatusExecution = 400,
                             ErrorMessage = $@"Failed to execute quick command ""{input.Slug}"". Reason: " + e.Message,
                             Slug = quickCommand.Slug,

@@ -149,7 +149,7 @@ namespace WellaVik.Clients
 
             if (authenticate)
             {
-                Session session = await SessionManager.Instance.GetCurrentSesionAsync();
+                Session session = await SessionManager.Instance.GetCurrentSessionAsync();
                 request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + session.AccessToken);
             }
 

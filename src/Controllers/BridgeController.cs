@@ -184,12 +184,12 @@ namespace WellaVik.Controllers
         }
     }
 
-    public class EnventCancellation
+    public class EventCancellation
     {
         public CancellationTokenSource Source { get; set; }
 
         public string StreamId { get; set; }
 
-        public EnventCancellation() { }
+        public EventCancellation() { }
     }
 }

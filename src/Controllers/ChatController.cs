@@ -28,7 +28,7 @@ namespace WellaVik.Controllers
         /// Keyed by conversation id. Dictionary.Add throws on a duplicate key, so a second send to
         /// a chat whose stream has not completed or been stopped fails inside the background task.
         /// </summary>
-        private Dictionary<string, EnventCancellation> _cancellationTokens = new Dictionary<string, EnventCancellation>();
+        private Dictionary<string, EventCancellation> _cancellationTokens = new Dictionary<string, EventCancellation>();
 
         private ViewState _initialState { get; set; }
         private ChatCommandHandler _chatCommandHandler { get; set; }
@@ -189,7 +189,7 @@ namespace WellaVik.Controllers
             {
                 // Any failure to get the session is treated as logged out: the view is reset to
                 // the login state and the user is logged out.
-                await SessionManager.Instance.GetCurrentSesionAsync();
+                await SessionManager.Instance.GetCurrentSessionAsync();
             } catch (Exception e)
             {
                 Console.WriteLine(e.StackTrace.ToString());
@@ -263,7 +263,7 @@ namespace WellaVik.Controllers
                     var cts = new System.Threading.CancellationTokenSource();
                     // The cancellation entry is registered before streaming starts so
                     // StopConversationAsync can find it by conversation id.
-                    _cancellationTokens.Add(state.ActiveChatId, new EnventCancellation
+                    _cancellationTokens.Add(state.ActiveChatId, new EventCancellation
                     {
                         Source = cts,
                         StreamId = streamId
@@ -330,7 +330,7 @@ namespace WellaVik.Controllers
             ViewState _state = state;
             // When no entry matches, FirstOrDefault returns a default pair whose Value is null.
             // That null is the "nothing to stop" case.
-            KeyValuePair<string, EnventCancellation> chat = _cancellationTokens.FirstOrDefault((ct) => ct.Key == _state.ActiveChatId);
+            KeyValuePair<string, EventCancellation> chat = _cancellationTokens.FirstOrDefault((ct) => ct.Key == _state.ActiveChatId);
 
             if (chat.Value != null)
             {

@@ -178,7 +178,7 @@ public class LoginController
     /// </summary>
     public async Task AttemptToRestoreSessionAsync()
     {
-        var sessionData = await SessionManager.Instance.GetCurrentSesionAsync();
+        var sessionData = await SessionManager.Instance.GetCurrentSessionAsync();
         var accessToken = sessionData.AccessTokenData;
 
         await OnSuccessAsync(sessionData, accessToken.Email);

@@ -126,10 +126,10 @@ namespace WellaVik.CustomControls
             {
                 // The button caption, lowercased, must parse as a VisibilityType; a caption that
                 // does not parse loads nothing.
-                var v = (sender as RadioButton).Content.ToString().ToLower().ParseFromString<VisibilityType>();
-                if (v != null)
+                var visibility = (sender as RadioButton).Content.ToString().ToLower().ParseFromString<VisibilityType>();
+                if (visibility != null)
                 {
-                    _ = LoadOptionsAsync(v.Value);
+                    _ = LoadOptionsAsync(visibility.Value);
                 }
             }
         }

@@ -85,9 +85,9 @@ namespace WellaVik.Handlers
                 List<string> valid = command.Params[i].Valid;
                 if (valid.Any() && !valid.Contains(args[i]))
                 {
-                    string formatedIndex = FormatOrdinal(i + 1);
+                    string formattedIndex = FormatOrdinal(i + 1);
                     ChatCommandParameter parameter = command.Params[i];
-                    return $"Invalid command. Expected the {formatedIndex} argument ({parameter.Name}) to be one of: {String.Join(", ", parameter.Valid)}.";
+                    return $"Invalid command. Expected the {formattedIndex} argument ({parameter.Name}) to be one of: {String.Join(", ", parameter.Valid)}.";
                 }
             }
             return null;

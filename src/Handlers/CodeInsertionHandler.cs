@@ -76,7 +76,7 @@ namespace WellaVik.Handlers
                     code: code,
                     knowledgeSources: knowledgeSources,
                     language: language,
-                    ordinaryMessageId: messageId
+                    messageId: messageId
                 );
             }
 
@@ -171,7 +171,7 @@ namespace WellaVik.Handlers
                     code: code,
                     knowledgeSources: knowledgeSources,
                     language: language,
-                    ordinaryMessageId: messageId
+                    messageId: messageId
                 );
             }
             

@@ -59,7 +59,7 @@ namespace WellaVik.Handlers
                     code: code,
                     knowledgeSources: knowledgeSources,
                     language: language,
-                    ordinaryMessageId: messageId
+                    messageId: messageId
                 );
             };
         }

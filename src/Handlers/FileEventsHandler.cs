@@ -52,7 +52,7 @@ namespace WellaVik.Handlers
                 await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
 
                 // Check if the session is available
-                await SessionManager.Instance.GetCurrentSesionAsync();
+                await SessionManager.Instance.GetCurrentSessionAsync();
                 
                 return ProjectIndexingManager.Instance != null;
             }

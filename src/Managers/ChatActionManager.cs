@@ -8,7 +8,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-using EditorHelper = WellaVik.Editor.CurrentEditor;
+using WellaVik.Editor;
 
 namespace WellaVik.Managers
 {
@@ -52,7 +52,7 @@ namespace WellaVik.Managers
             {
                 // Used only as an authentication check; any failure aborts before the editor is
                 // touched.
-                await SessionManager.Instance.GetCurrentSesionAsync();
+                await SessionManager.Instance.GetCurrentSessionAsync();
             }
             catch (Exception e)
             {
@@ -61,8 +61,8 @@ namespace WellaVik.Managers
                 return;
             }
 
-            string selection = EditorHelper.GetSelectedCode();
-            string language = EditorHelper.GetSelectedCodeLanguage();
+            string selection = CurrentEditor.GetSelectedCode();
+            string language = CurrentEditor.GetSelectedCodeLanguage();
 
             // Builds the chat text as the prompt followed by the selection in a fenced block
             // tagged with the language.

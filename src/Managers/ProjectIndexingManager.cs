@@ -14,7 +14,7 @@ using Task = System.Threading.Tasks.Task;
 using State = WellaVik.State;
 using WellaVik.Settings;
 using Constants = WellaVik.Settings.Constants;
-using EditorHelper = WellaVik.Editor.CurrentEditor;
+using WellaVik.Editor;
 
 namespace WellaVik.Managers
 {
@@ -51,11 +51,11 @@ namespace WellaVik.Managers
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
             // The modification check runs only for files the rules allow, so it is skipped for
             // ignored files.
-            bool c = _rules.IsFileAllowedToIndex(filePath);
-            if (c)
-                c = await _rules.IsFileModifiedAsync(filePath);
+            bool canIndex = _rules.IsFileAllowedToIndex(filePath);
+            if (canIndex)
+                canIndex = await _rules.IsFileModifiedAsync(filePath);
 
-            return c;
+            return canIndex;
         }
 
         private async Task IndexOpenDocumentsAsync()
@@ -66,7 +66,7 @@ namespace WellaVik.Managers
             }
 
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
-            Documents openDocuments = EditorHelper.GetOpenDocuments();
+            Documents openDocuments = CurrentEditor.GetOpenDocuments();
             var indexableDocuments = new List<string>();
             // DTE collections are 1-based, so the loop runs from 1 through Count inclusive.
             for (int i = 1; i <= openDocuments.Count; i++)

@@ -62,7 +62,7 @@ namespace WellaVik.Managers
             return await _currentRefresh ?? throw new AuthenticationError.NotAuthenticated();
         }
 
-        public async Task<Session> GetCurrentSesionAsync()
+        public async Task<Session> GetCurrentSessionAsync()
         {
             Session session = SecretState.Instance.Session;
             // A missing or invalid session is cleared from storage before throwing, so later
@@ -87,7 +87,7 @@ namespace WellaVik.Managers
         {
             try
             {
-                await GetCurrentSesionAsync();
+                await GetCurrentSessionAsync();
                 return true;
             }
             catch

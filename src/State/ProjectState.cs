@@ -1,4 +1,4 @@
-using SChatProject = WellaVik.Models.ProjectStateData;
+using WellaVik.Models;
 using WellaVik.Helpers;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -139,9 +139,9 @@ namespace WellaVik.State
         /// Each field resolves the collection name separately, so a project or user change during
         /// this call can mix values from two collections.
         /// </summary>
-        public async Task<SChatProject> GetStateAsDataAsync()
+        public async Task<ProjectStateData> GetStateAsDataAsync()
         {
-            var result = new SChatProject();
+            var result = new ProjectStateData();
 
             result.WorkspaceId = await GetWorkspaceIdAsync();
             result.StackId = await GetStackIdAsync();

@@ -134,10 +134,10 @@ namespace WellaVik.State
 
             // Every other type is read as a JSON string; a missing or "null" value gives
             // default(T).
-            string value2 = _settingsStore.GetString(collectionName, key, null);
-            if (value2 != null && value2 != "null")
+            string jsonValue = _settingsStore.GetString(collectionName, key, null);
+            if (jsonValue != null && jsonValue != "null")
             {
-                return JsonUtils.Deserialize<T>(value2);
+                return JsonUtils.Deserialize<T>(jsonValue);
             }
 
             return default;

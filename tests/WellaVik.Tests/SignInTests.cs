@@ -239,8 +239,8 @@ namespace WellaVik.Tests
 
             var (first, second) = await _ide.Host.InvokeAsync(async () =>
             {
-                var a = SessionManager.Instance.GetCurrentSesionAsync();
-                var b = SessionManager.Instance.GetCurrentSesionAsync();
+                var a = SessionManager.Instance.GetCurrentSessionAsync();
+                var b = SessionManager.Instance.GetCurrentSessionAsync();
                 return (await a, await b);
             });
 

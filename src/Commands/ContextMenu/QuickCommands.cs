@@ -65,7 +65,7 @@ namespace WellaVik.Commands.ContextMenu
             {
                 // Only used for its exception: a failure here is treated as "not signed in" and
                 // the picker is never shown.
-                await Managers.SessionManager.Instance.GetCurrentSesionAsync();
+                await Managers.SessionManager.Instance.GetCurrentSessionAsync();
 
             }
             catch (Exception exception)
