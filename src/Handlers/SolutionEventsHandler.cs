@@ -1,4 +1,5 @@
 using EnvDTE80;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Newtonsoft.Json;
@@ -70,62 +71,61 @@ namespace WellaVik.Handlers
             // unobserved.
             InitializeExtensionGlobalInstancesAsync();
 
-            // 0 is S_OK, which every IVsSolutionEvents callback must return; the query callbacks
-            // never cancel.
-            return 0;
+            // Every IVsSolutionEvents callback returns S_OK; the query callbacks never cancel.
+            return VSConstants.S_OK;
         }
 
         public int OnAfterOpenSolution(object pUnkReserved, int fNewSolution)
         {
             InitializeExtensionGlobalInstancesAsync();
 
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnAfterCloseSolution(object pUnkReserved)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnAfterCloseProject(IVsHierarchy pHierarchy, int fRemoved)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnBeforeCloseProject(IVsHierarchy pHierarchy, int fRemoved)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnBeforeCloseSolution(object pUnkReserved)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnBeforeUnloadProject(IVsHierarchy pRealHierarchy, IVsHierarchy pStubHierarchy)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnQueryCloseProject(IVsHierarchy pHierarchy, int fRemoving, ref int pfCancel)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnQueryCloseSolution(object pUnkReserved, ref int pfCancel)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnQueryUnloadProject(IVsHierarchy pRealHierarchy, ref int pfCancel)
         {
-            return 0;
+            return VSConstants.S_OK;
         }
 
         public int OnAfterLoadProject(IVsHierarchy pStubHierarchy, IVsHierarchy pRealHierarchy)
         {
             InitializeExtensionGlobalInstancesAsync();
-            return 0;
+            return VSConstants.S_OK;
         }
     }
 }

@@ -98,7 +98,7 @@ namespace WellaVik.ProjectIndexer
 
                             var retryCount = 0;
 
-                            while (retryCount < 30)
+                            while (retryCount < IndexingSettings.MAX_TRY_SYNC_DATA_TURNS)
                             {
                                 try
                                 {
@@ -124,15 +124,15 @@ namespace WellaVik.ProjectIndexer
                                 {
                                     retryCount++;
 
-                                    if (retryCount >= 30)
+                                    if (retryCount >= IndexingSettings.MAX_TRY_SYNC_DATA_TURNS)
                                     {
-                                        ToastNotificationManager.Instance.ShowNotificationAsync("LanviFen AI: Error", $"Failed to process batch after {30} retries. Error: {ex.Message}", ToastLevel.Error, 5);
+                                        ToastNotificationManager.Instance.ShowNotificationAsync("LanviFen AI: Error", $"Failed to process batch after {IndexingSettings.MAX_TRY_SYNC_DATA_TURNS} retries. Error: {ex.Message}", ToastLevel.Error, 5);
                                         // After the 30th failure this returns, which also skips
                                         // the rest of the archives in this group.
                                         return;
                                     }
 
-                                    Console.WriteLine($"Retrying batch... Attempt {retryCount}/{30}");
+                                    Console.WriteLine($"Retrying batch... Attempt {retryCount}/{IndexingSettings.MAX_TRY_SYNC_DATA_TURNS}");
 
                                     await Task.Delay(TimeSpan.FromSeconds(5));
                                 }

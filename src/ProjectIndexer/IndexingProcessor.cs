@@ -32,7 +32,7 @@ namespace WellaVik.ProjectIndexer
         /// </summary>
         private readonly HashSet<string> _fileSet = new HashSet<string>();
         private CancellationTokenSource _cancellationTokenSource;
-        private readonly SemaphoreSlim _semaphore = new SemaphoreSlim(10);
+        private readonly SemaphoreSlim _semaphore = new SemaphoreSlim(IndexingSettings.MAX_CONCURRENCY);
         private bool _isProcessing;
         private readonly object _lock = new object();
 
@@ -111,7 +111,7 @@ namespace WellaVik.ProjectIndexer
                     _isProcessing = true;
                     // Takes up to 5000 paths per batch; removing them from _fileSet lets those paths
                     // be queued again later.
-                    List<string> batch = DequeueBatch(5000);
+                    List<string> batch = DequeueBatch(IndexingSettings.MAX_INDEXABLE_FILES);
                     // Waits for one of the 10 semaphore slots; the batch runs without being awaited,
                     // so the loop can move on.
                     await _semaphore.WaitAsync(token);
@@ -133,7 +133,7 @@ namespace WellaVik.ProjectIndexer
                     }, token);
                     // The 15 second pause comes before the queue is checked again; cancelling the
                     // token ends it early by throwing.
-                    await Task.Delay(TimeSpan.FromMilliseconds(15000), token);
+                    await Task.Delay(TimeSpan.FromMilliseconds(IndexingSettings.BATCH_PROCESS_INTERVAL), token);
                 }
             }
             finally
@@ -163,7 +163,7 @@ namespace WellaVik.ProjectIndexer
         private async Task ProcessBatchWithRetryAsync(List<string> batch, CancellationToken token)
         {
             int retryCount = 0;
-            int maxRetries = 30;
+            int maxRetries = IndexingSettings.MAX_TRY_SYNC_DATA_TURNS;
 
             while (retryCount < maxRetries)
             {

@@ -14,7 +14,7 @@ namespace WellaVik.ProjectIndexer
     {
         public const int MAX_CONCURRENCY = 10;
         /// <summary>
-        /// Caps how many files a project may index.
+        /// Caps how many files one indexing batch takes.
         /// </summary>
         public const int MAX_INDEXABLE_FILES = 5000;
         public const int MAX_TRY_SYNC_DATA_TURNS = 30;

@@ -15,9 +15,9 @@ internal sealed class AddTestsToCode
     /// CommandId and CommandSet together identify this menu item and must match the command table
     /// entries in the package.
     /// </summary>
-    public const int CommandId = 0x0100;
+    public const int CommandId = PackageIds.AddTestsToCodeCommand;
 
-    public static readonly Guid CommandSet = new Guid("0b02140e-a430-4d35-a6a3-f94660641afb");
+    public static readonly Guid CommandSet = PackageGuids.AddTestsToCodeCommandSet;
     private readonly AsyncPackage package;
 
     private AddTestsToCode(AsyncPackage package, OleMenuCommandService commandService)

@@ -15,9 +15,9 @@ internal sealed class DocumentCode
     /// CommandId and CommandSet together identify this menu item and must match the command table
     /// entries in the package.
     /// </summary>
-    public const int CommandId = 0x1021;
+    public const int CommandId = PackageIds.DocumentCodeCommand;
 
-    public static readonly Guid CommandSet = new Guid("0b7d90d8-433a-4533-86f1-b2300d0065c9");
+    public static readonly Guid CommandSet = PackageGuids.DocumentCodeCommandSet;
     private readonly AsyncPackage package;
 
     private DocumentCode(AsyncPackage package, OleMenuCommandService commandService)

@@ -17,8 +17,8 @@ namespace WellaVik.Commands.ContextMenu
         /// CommandId and CommandSet together form the CommandID the menu item is registered under,
         /// so they must stay in step with the command table that places the item.
         /// </summary>
-        public const int CommandId = 4130;
-        public static readonly Guid CommandSet = new Guid("efc347dd-6699-44b6-bb40-e6dbb4c9128f");
+        public const int CommandId = PackageIds.ExplainCodeCommand;
+        public static readonly Guid CommandSet = PackageGuids.ExplainCodeCommandSet;
 
         public static ExplainCode Instance
         {

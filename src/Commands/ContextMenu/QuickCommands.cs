@@ -19,8 +19,8 @@ namespace WellaVik.Commands.ContextMenu
         /// <summary>
         /// Must match the command table entry for this item, like the CommandSet GUID below.
         /// </summary>
-        public const int CommandId = 4131;
-        public static readonly Guid CommandSet = new Guid("78d225b7-6cfd-48d3-ac54-8d95b834c461");
+        public const int CommandId = PackageIds.SelectQuickCommandsCommand;
+        public static readonly Guid CommandSet = PackageGuids.SelectQuickCommandsCommandSet;
         public static QuickCommands Instance
         {
             get;

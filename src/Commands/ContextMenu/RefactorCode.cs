@@ -15,8 +15,8 @@ namespace WellaVik.Commands.ContextMenu
         /// <summary>
         /// Must match the command table entry for this item together with CommandSet.
         /// </summary>
-        public const int CommandId = 4132;
-        public static readonly Guid CommandSet = new Guid("6c862193-03e3-4574-bd0f-c4d40895e2b0");
+        public const int CommandId = PackageIds.RefactorCodeCommand;
+        public static readonly Guid CommandSet = PackageGuids.RefactorCodeCommandSet;
 
         public static RefactorCode Instance
         {

@@ -16,8 +16,8 @@ namespace WellaVik.Commands.ContextMenu
         /// <summary>
         /// Must match the command table entry for this item together with CommandSet.
         /// </summary>
-        public const int CommandId = 4133;
-        public static readonly Guid CommandSet = new Guid("00ae55e5-114c-405a-bce4-4bcb1be9f66d");
+        public const int CommandId = PackageIds.SmellCodeCommand;
+        public static readonly Guid CommandSet = PackageGuids.SmellCodeCommandSet;
 
         public static SmellCode Instance
         {
