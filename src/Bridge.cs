@@ -158,7 +158,7 @@ namespace WellaVik
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex.Message);
-                    Console.WriteLine(ex.StackTrace.ToString());
+                    Console.WriteLine(ex.StackTrace);
                 }
             }).Task;
         }

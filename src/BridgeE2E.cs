@@ -140,7 +140,7 @@ namespace WellaVik
         /// </summary>
         public async Task<string> getLastCommandsUpdate()
         {
-            return await Task.FromResult(DateTime.Now.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture) ?? "");
+            return await Task.FromResult(DateTime.Now.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture));
         }
 
         public async Task<string> getRemoteFeatureFlags()
@@ -266,8 +266,7 @@ namespace WellaVik
 
         public async Task<string> getLocalUserFeedback(string messageId)
         {
-            var result = Analytics.Analytics.GetLocalMessageFeedback(messageId);
-            return result;
+            return Analytics.Analytics.GetLocalMessageFeedback(messageId);
         }
 
         public async Task<string> fetchKnowledgeSourceDocument(string slug, string id)
@@ -318,8 +317,7 @@ namespace WellaVik
             {
                 await Microsoft.VisualStudio.Shell.ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
 
-                var folderName = ProjectHelper.Instance.GetCurrentFolderPath();
-                return folderName;
+                return ProjectHelper.Instance.GetCurrentFolderPath();
             }
             catch (Exception ex)
             {

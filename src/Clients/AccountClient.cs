@@ -107,7 +107,7 @@ namespace WellaVik.Clients
         {
             try
             {
-                var response = await httpClient.GetAsync("v1/accounts" + "?email=" + Uri.EscapeDataString(email));
+                var response = await httpClient.GetAsync("v1/accounts?email=" + Uri.EscapeDataString(email));
                 string stringContent = await response.Content.ReadAsStringAsync();
                 // Any status below 400 counts as success.
                 if (response.StatusCode < System.Net.HttpStatusCode.BadRequest)

@@ -49,14 +49,14 @@ namespace WellaVik.Clients
             }
             catch (Exception e)
             {
-                Console.WriteLine(e.StackTrace.ToString());
+                Console.WriteLine(e.StackTrace);
                 // The state is reset before LogoutAsync runs, so the UI is already at the login
                 // state when logout proceeds.
                 await _bridge.SetStateAsync(LoginController.InitialState);
                 await _bridge.LogoutAsync();
                 return null;
             }
-            return await GetAsync<List<ConversationResponse>>($"v1/conversations?size={80}&page={page}");
+            return await GetAsync<List<ConversationResponse>>($"v1/conversations?size=80&page={page}");
         }
 
         public async Task<List<WorkspaceDetail>> DetailWorkspaceAsync(string id)
@@ -214,7 +214,7 @@ namespace WellaVik.Clients
 
             using var request = new HttpRequestMessage(new HttpMethod(method), formattedFetchResponse.Url)
             {
-                Content = dataResponse != null ? new StringContent((string)dataResponse) : null
+                Content = dataResponse != null ? new StringContent(dataResponse) : null
             };
 
             foreach (var item in formattedFetchResponse.Headers)
@@ -243,7 +243,7 @@ namespace WellaVik.Clients
             return new QuickCommandFetchResponseResult
             {
                 Status = (int)response.StatusCode,
-                Data = data.ToString(),
+                Data = data,
                 Headers = headers
             };
         }
@@ -433,7 +433,7 @@ namespace WellaVik.Clients
             }
             catch (Exception e)
             {
-                await Console.Error.WriteLineAsync(e.StackTrace.ToString());
+                await Console.Error.WriteLineAsync(e.StackTrace);
 
                 twd.HasCanceled(out bool isCanceled);
 

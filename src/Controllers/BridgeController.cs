@@ -86,7 +86,7 @@ namespace WellaVik.Controllers
 
         public Task<WellaVik.Settings.FeatureFlags> GetFeatureFlagsAsync()
         {
-            return Task.FromResult<WellaVik.Settings.FeatureFlags>(new WellaVik.Settings.FeatureFlags());
+            return Task.FromResult(new WellaVik.Settings.FeatureFlags());
         }
 
         public async Task ShowToastMessageAsync(string message, ToastLevel level)

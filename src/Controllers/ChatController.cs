@@ -53,13 +53,11 @@ namespace WellaVik.Controllers
                 tokenData?.GivenName != null ? $"{tokenData?.GivenName} {tokenData?.FamilyName}" : tokenData?.Email
             );
 
-            User userData = new User
+            return new User
             {
                 Name = name,
                 Email = tokenData?.Email
             };
-
-            return userData;
         }
 
         /// <summary>
@@ -110,7 +108,7 @@ namespace WellaVik.Controllers
 
             // No stream survives a reload of the view, so any loading spinner left from before is
             // cleared.
-            initialState.Chats?.ForEach((chat => chat.Loading = false));
+            initialState.Chats?.ForEach(chat => chat.Loading = false);
 
             return initialState;
         }
@@ -192,7 +190,7 @@ namespace WellaVik.Controllers
                 await SessionManager.Instance.GetCurrentSessionAsync();
             } catch (Exception e)
             {
-                Console.WriteLine(e.StackTrace.ToString());
+                Console.WriteLine(e.StackTrace);
                 await _bridge.SetStateAsync(LoginController.InitialState);
                 await _bridge.LogoutAsync();
                 return null;
@@ -236,7 +234,7 @@ namespace WellaVik.Controllers
 
             // Not awaited, so the method returns the placeholder entry while the reply streams in
             // the background.
-            Task t = Task.Run(async () =>
+            _ = Task.Run(async () =>
             {
                 try
                 {
@@ -305,10 +303,10 @@ namespace WellaVik.Controllers
                         "failed_send_chat",
                         new Dictionary<string, object>
                         {
-                            { "message", ex.Message.ToString() }
+                            { "message", ex.Message }
                         }
                     );
-                    Console.WriteLine(ex.Message.ToString());
+                    Console.WriteLine(ex.Message);
 
                 }
             });
@@ -327,10 +325,9 @@ namespace WellaVik.Controllers
         public async Task StopConversationAsync()
         {
             ViewState state = await _bridge.GetStateAsync();
-            ViewState _state = state;
             // When no entry matches, FirstOrDefault returns a default pair whose Value is null.
             // That null is the "nothing to stop" case.
-            KeyValuePair<string, EventCancellation> chat = _cancellationTokens.FirstOrDefault((ct) => ct.Key == _state.ActiveChatId);
+            KeyValuePair<string, EventCancellation> chat = _cancellationTokens.FirstOrDefault((ct) => ct.Key == state.ActiveChatId);
 
             if (chat.Value != null)
             {
@@ -340,9 +337,9 @@ namespace WellaVik.Controllers
                 chat.Value.Source.Cancel();
                 await _bridge.StreamAsync(chat.Value.StreamId, "", null, true);
 
-                _cancellationTokens.Remove(_state.ActiveChatId);
+                _cancellationTokens.Remove(state.ActiveChatId);
 
-                await SetChatLoadingAsync(_state.ActiveChatId, false);
+                await SetChatLoadingAsync(state.ActiveChatId, false);
             }
         }
     }

@@ -105,8 +105,7 @@ namespace WellaVik.Handlers
             if (match.Success)
             {
                 process = match.Groups[1].Value;
-                string rest = match.Groups[2].Value;
-                argumentString = rest;
+                argumentString = match.Groups[2].Value;
             }
             // Runs of spaces produce empty pieces, which are dropped so "/x  a" has one argument,
             // not two.

@@ -90,7 +90,7 @@ namespace WellaVik.Handlers
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(ex.Message.ToString());
+                    Console.WriteLine(ex.Message);
                 }
             }
         }
@@ -183,7 +183,7 @@ namespace WellaVik.Handlers
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine(ex.Message.ToString());
+                    Console.WriteLine(ex.Message);
                 }
             }
         }

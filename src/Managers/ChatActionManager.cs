@@ -56,7 +56,7 @@ namespace WellaVik.Managers
             }
             catch (Exception e)
             {
-                Console.WriteLine(e.StackTrace.ToString());
+                Console.WriteLine(e.StackTrace);
                 await ToastNotificationManager.Instance.ShowNotificationAsync("LanviFen AI - Error", "You must be authenticated to execute Quick Commands!", ToastLevel.Error, 5);
                 return;
             }
@@ -102,13 +102,13 @@ namespace WellaVik.Managers
             }
             catch (OperationCanceledException e)
             {
-                Console.WriteLine(e.StackTrace.ToString());
+                Console.WriteLine(e.StackTrace);
                 await _bridge.SetActiveChatWorkspaceAsync(new ChatWorkspace { Loading = false });
             }
             catch (Exception e)
             {
                 var entry = ChatEntry.CreateTextEntry("Sorry, I could not process your request. Please, try again later.");
-                Console.WriteLine(e.StackTrace.ToString());
+                Console.WriteLine(e.StackTrace);
                 await _bridge.SetActiveChatWorkspaceAsync(new ChatWorkspace
                 {
                     Loading = false,

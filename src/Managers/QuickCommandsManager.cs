@@ -38,7 +38,7 @@ namespace WellaVik.Managers
         public async Task<ConversationContext> BuildConversationContextAsync()
         {
             var state = await _bridge.GetStateAsync();
-            var ctx = new ConversationContext
+            return new ConversationContext
             {
                 WorkspaceId = await ProjectState.Instance.GetWorkspaceIdAsync(),
                 ConversationId = state.ActiveChatId,
@@ -52,8 +52,6 @@ namespace WellaVik.Managers
                 PlatformVersion = await PlatformDetails.GetPlatformVersionAsync(),
                 Os = PlatformDetails.OS
             };
-
-            return ctx;
         }
 
         /// <summary>

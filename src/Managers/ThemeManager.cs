@@ -304,7 +304,7 @@ namespace WellaVik.Managers
             {
                 "Button.shadowWidth",
                 "Component.focusWidth",
-            }.Select(key => $"--{key.Replace(".", "-")}: {0}px").ToList();
+            }.Select(key => $"--{key.Replace(".", "-")}: 0px").ToList();
         }
 
         /// <summary>
@@ -335,9 +335,7 @@ namespace WellaVik.Managers
             var themeKind = Editor.CurrentEditor.IsDarkTheme() ? "dark" : "light";
             var bgColor = ColorUtils.Hex( Editor.CurrentEditor.GetThemedColor(EnvironmentColors.ToolWindowBackgroundBrushKey, System.Drawing.Color.Transparent));
             var fgColor = ColorUtils.Hex( Editor.CurrentEditor.GetThemedColor(EnvironmentColors.ToolWindowTextBrushKey, System.Drawing.Color.Transparent));
-            var result =
-                $"?parentPlatform=visualstudio&themeKind={themeKind}&bg={Uri.EscapeDataString(bgColor)}&fg={Uri.EscapeDataString(fgColor)}";
-            return result;
+            return $"?parentPlatform=visualstudio&themeKind={themeKind}&bg={Uri.EscapeDataString(bgColor)}&fg={Uri.EscapeDataString(fgColor)}";
         }
     }
 }

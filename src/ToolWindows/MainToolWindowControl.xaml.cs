@@ -48,12 +48,10 @@ namespace WellaVik.ToolWindows
                 // writable location.
                 Directory.CreateDirectory(webView2DataFolder);
 
-                var createEnvironmentTask = CoreWebView2Environment.CreateAsync(null, webView2DataFolder, new CoreWebView2EnvironmentOptions
+                var environment = await CoreWebView2Environment.CreateAsync(null, webView2DataFolder, new CoreWebView2EnvironmentOptions
                 {
                     AdditionalBrowserArguments = "--enable-gpu"
                 });
-
-                var environment = await createEnvironmentTask;
 
                 await webView.EnsureCoreWebView2Async(environment);
 

@@ -26,7 +26,7 @@ namespace WellaVik.Commands.Chat
             string entity = args[0];
             string value = args[1];
             // A new conversation id is set even for an unknown entity, which then returns null.
-            await ProjectState.Instance.SetConversationIdAsync(ULID.New().ToString());
+            await ProjectState.Instance.SetConversationIdAsync(ULID.New());
             switch (entity)
             {
                 case "workspace":

@@ -70,7 +70,7 @@ namespace WellaVik.Commands.ContextMenu
             }
             catch (Exception exception)
             {
-                System.Console.WriteLine(exception.StackTrace.ToString());
+                System.Console.WriteLine(exception.StackTrace);
                 VsShellUtilities.ShowMessageBox(
                     this.package,
                     "You must be authenticated to execute Quick Commands!",
