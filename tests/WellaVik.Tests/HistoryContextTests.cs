@@ -17,7 +17,7 @@ using Xunit;
 
 namespace WellaVik.Tests
 {
-    /// <summary>History, context choices, feedback, analytics and feature flags (jobs 11-14).</summary>
+    /// <summary>History, context choices, feedback, analytics and feature flags.</summary>
     [Collection("IDE")]
     public class HistoryContextTests
     {

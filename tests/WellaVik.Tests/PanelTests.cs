@@ -10,7 +10,7 @@ using Xunit;
 namespace WellaVik.Tests
 {
     /// <summary>
-    /// The job "open the chat panel": the page loaded in the panel, the bridge carrying the view
+    /// Opening the chat panel: the page loaded in the panel, the bridge carrying the view
     /// state both ways, and the IDE's theme reaching the page.
     /// </summary>
     [Collection("IDE")]

@@ -14,7 +14,7 @@ using Xunit;
 namespace WellaVik.Tests
 {
     /// <summary>
-    /// The page's calls to the IDE (job 16): toasts, the options page, accessibility text, project
+    /// The page's calls to the IDE: toasts, the options page, accessibility text, project
     /// files and name, the proxy settings page, the version check, the commands' update time,
     /// conversation ids and external URLs; and the theme's CSS variables.
     /// </summary>

@@ -18,7 +18,7 @@ using Xunit;
 
 namespace WellaVik.Tests
 {
-    /// <summary>Sign-in, session restore and refresh, logout and /wipe (jobs 3-5).</summary>
+    /// <summary>Sign-in, session restore and refresh, logout and /wipe.</summary>
     [Collection("IDE")]
     public class SignInTests
     {
