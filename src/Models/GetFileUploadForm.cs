@@ -12,6 +12,6 @@ namespace WellaVik.Models
         public string Url { get; set; }
 
         [JsonProperty("form")]
-        public Dictionary<string, string> form { get; set; }
+        public Dictionary<string, string> Form { get; set; }
     }
 }

@@ -103,7 +103,7 @@ namespace WellaVik.ProjectIndexer
                                 try
                                 {
                                     // Upload the file to the pre-signed url
-                                    await SendZipToS3Async(fileName, zip.Key, upload.Url, upload.form);
+                                    await SendZipToS3Async(fileName, zip.Key, upload.Url, upload.Form);
                                     // Reads the stored times, updates them and writes them back,
                                     // all on the main thread, where these calls do not yield, so
                                     // groups finishing together cannot overwrite each other.
