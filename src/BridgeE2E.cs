@@ -109,12 +109,12 @@ namespace WellaVik
 
         public async Task copyAnswerToClipboard(string code, string language, string knowledgeSources = null, int timesClicked = 1, string? messageId = null)
         {
-            var ks = knowledgeSources != null ? JsonUtils.Deserialize<List<KnowledgeSource>>(knowledgeSources) : new List<KnowledgeSource>();
-            await CopyHandler.CopyAsync(code, language, ks, timesClicked == 1, messageId);
+            var kSources = knowledgeSources != null ? JsonUtils.Deserialize<List<KnowledgeSource>>(knowledgeSources) : new List<KnowledgeSource>();
+            await CopyHandler.CopyAsync(code, language, kSources, timesClicked == 1, messageId);
             if (timesClicked == 1)
             {
                 // The copied-all event is recorded only on the first click.
-                await Analytics.Analytics.RegisterEventAsync(AnalyticsEventType.CopiedAll, code, ks!, language, messageId);
+                await Analytics.Analytics.RegisterEventAsync(AnalyticsEventType.CopiedAll, code, kSources!, language, messageId);
             }
         }
 

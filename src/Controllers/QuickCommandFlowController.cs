@@ -207,11 +207,11 @@ namespace WellaVik.Controllers
 
             List<ChatWorkspace> chats = state?.Chats?.ToList() ?? new();
 
-            var qc = chats.FirstOrDefault(chat => chat.ConversationId == conversationId) ?? throw new("It was not possible to find the workspace for the quick command flow.");
+            var chatWorkspace = chats.FirstOrDefault(chat => chat.ConversationId == conversationId) ?? throw new("It was not possible to find the workspace for the quick command flow.");
 
-            qc.Chat.Add(chatEntry);
+            chatWorkspace.Chat.Add(chatEntry);
             // Clears the workspace's loading flag whenever an entry is added.
-            qc.Loading = false;
+            chatWorkspace.Loading = false;
 
             await _bridge.SetStateAsync(
                 new ViewState()

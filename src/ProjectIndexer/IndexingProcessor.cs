@@ -207,11 +207,11 @@ namespace WellaVik.ProjectIndexer
             };
 
             var taskHandler = taskCenter.PreRegister(taskHandlerOptions, taskProgressData);
-            using (var t = new IndexingTask(batch.ToArray()))
+            using (var indexingTask = new IndexingTask(batch.ToArray()))
             {
                 // Awaited, so a failed upload reaches the retry and the semaphore slot is held until
                 // the upload finishes.
-                var task = t.ProcessFilesAsync(taskProgressData, taskHandler);
+                var task = indexingTask.ProcessFilesAsync(taskProgressData, taskHandler);
                 taskHandler.RegisterTask(task);
                 await task;
             }
