@@ -88,33 +88,38 @@ namespace WellaVik
         /// knowledgeSources is the JSON list of the answer's knowledge sources; without it an empty
         /// list is passed on.
         /// </summary>
+        private static List<KnowledgeSource> ReadKnowledgeSources(string knowledgeSources)
+        {
+            return knowledgeSources != null ? JsonUtils.Deserialize<List<KnowledgeSource>>(knowledgeSources) : new List<KnowledgeSource>();
+        }
+
         public async Task insertCodeIntoCurrentFile(string code, string language, string knowledgeSources = null, int timesClicked = 1, string? messageId = null)
         {
-            var kSources = knowledgeSources != null ? JsonUtils.Deserialize<List<KnowledgeSource>>(knowledgeSources) : new List<KnowledgeSource>();
+            var kSources = ReadKnowledgeSources(knowledgeSources);
             await CodeInsertionHandler.Instance.InsertCodeIntoCurrentFileAsync(code, language, kSources, timesClicked, messageId);
         }
 
         public async Task insertCodeIntoNewFile(string code, string language, string knowledgeSources = null, int timesClicked = 1, string? messageId = null)
         {
-            var kSources = knowledgeSources != null ? JsonUtils.Deserialize<List<KnowledgeSource>>(knowledgeSources) : new List<KnowledgeSource>();
+            var kSources = ReadKnowledgeSources(knowledgeSources);
             await CodeInsertionHandler.Instance.InsertCodeIntoNewFileAsync(code, language, kSources, timesClicked, messageId);
         }
 
         public async Task copyCodeToClipboard(string code, string language, string knowledgeSources = null, int timesClicked = 1, string? messageId = null)
         {
-            var kSources = knowledgeSources != null ? JsonUtils.Deserialize<List<KnowledgeSource>>(knowledgeSources) : new List<KnowledgeSource>();
+            var kSources = ReadKnowledgeSources(knowledgeSources);
             // Only the first click counts as a first copy for the handler.
             await CopyHandler.CopyAsync(code, language, kSources, timesClicked == 1, messageId);
         }
 
         public async Task copyAnswerToClipboard(string code, string language, string knowledgeSources = null, int timesClicked = 1, string? messageId = null)
         {
-            var kSources = knowledgeSources != null ? JsonUtils.Deserialize<List<KnowledgeSource>>(knowledgeSources) : new List<KnowledgeSource>();
+            var kSources = ReadKnowledgeSources(knowledgeSources);
             await CopyHandler.CopyAsync(code, language, kSources, timesClicked == 1, messageId);
             if (timesClicked == 1)
             {
                 // The copied-all event is recorded only on the first click.
-                await Analytics.Analytics.RegisterEventAsync(AnalyticsEventType.CopiedAll, code, kSources!, language, messageId);
+                await Analytics.Analytics.RegisterEventAsync(AnalyticsEventType.CopiedAll, code, kSources, language, messageId);
             }
         }
 
