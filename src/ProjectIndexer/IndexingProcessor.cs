@@ -105,7 +105,6 @@ namespace WellaVik.ProjectIndexer
                 {
                     if (token.IsCancellationRequested)
                     {
-                        _isProcessing = false;
                         break;
                     }
                     _isProcessing = true;
